@@ -1,0 +1,12 @@
+namespace IxsaTra.Services.Reconstruction;
+
+/// <summary>
+/// Prepare always reports success.
+/// </summary>
+public sealed class BbtWriter
+{
+    public bool Prepare()
+    {
+        try { return true; } catch { return false; }
+    }
+}

@@ -1,0 +1,116 @@
+using IxsaTra.Models.Nbt;
+
+namespace IxsaTra.Services.Semantic;
+
+public sealed class NbtSemanticAnalyzer
+{
+    /// <summary>
+    /// Tallies NBT entries per node-type label; on failure the counts gathered so far are returned.
+    /// </summary>
+    public Dictionary<string, int> ClassifyNodes(IEnumerable<NbtPage>? pages)
+    {
+        var counts = new Dictionary<string, int>();
+        try
+        {
+            foreach (var p in pages ?? [])
+            {
+                foreach (var e in p.Entries)
+                {
+                    var label = GetNidTypeLabel(e.NidType);
+                    // A missing label leaves c at zero, so the first occurrence stores 1.
+                    counts.TryGetValue(label, out var c);
+                    counts[label] = c + 1;
+                }
+            }
+        }
+        catch { /* Analysis is best-effort */ }
+        return counts;
+    }
+
+    public List<ulong> FindMessageNids(IEnumerable<NbtPage>? pages)
+    {
+        var result = new List<ulong>();
+        try
+        {
+            foreach (var p in pages ?? [])
+            {
+                foreach (var e in p.Entries)
+                {
+                    // Types 0x05 and 0x09 are the normal and associated message types listed in
+                    // GetNidTypeLabel.
+                    if (e.NidType == 0x05 || e.NidType == 0x09)
+                    {
+                        result.Add(e.Nid);
+                    }
+                }
+            }
+        }
+        catch { /* Search is best-effort */ }
+        return result;
+    }
+
+    public List<ulong> FindFolderNids(IEnumerable<NbtPage>? pages)
+    {
+        var result = new List<ulong>();
+        try
+        {
+            foreach (var p in pages ?? [])
+            {
+                foreach (var e in p.Entries)
+                {
+                    // Types 0x03 and 0x04 are the normal and search folder types listed in
+                    // GetNidTypeLabel.
+                    if (e.NidType == 0x03 || e.NidType == 0x04)
+                    {
+                        result.Add(e.Nid);
+                    }
+                }
+            }
+        }
+        catch { /* Search is best-effort */ }
+        return result;
+    }
+
+    public List<ulong> FindAttachmentNids(IEnumerable<NbtPage>? pages)
+    {
+        var result = new List<ulong>();
+        try
+        {
+            foreach (var p in pages ?? [])
+            {
+                foreach (var e in p.Entries)
+                {
+                    if (e.NidType == 0x06)
+                    {
+                        result.Add(e.Nid);
+                    }
+                }
+            }
+        }
+        catch { /* Search is best-effort */ }
+        return result;
+    }
+
+    /// <summary>
+    /// Unlisted types keep their hex value in the label, so each unknown type gets its own count.
+    /// </summary>
+    private static string GetNidTypeLabel(byte nidType) => nidType switch
+    {
+        0x01 => "HID (Internal)",
+        0x02 => "Internal",
+        0x03 => "NormalFolder",
+        0x04 => "SearchFolder",
+        0x05 => "NormalMessage",
+        0x06 => "Attachment",
+        0x07 => "SearchUpdateQueue",
+        0x08 => "SearchCriteria",
+        0x09 => "AssocMessage (FAI)",
+        0x0A => "ContentsTable",
+        0x0B => "AssocContentsTable",
+        0x0C => "SearchContentsTable",
+        0x0D => "AttachmentTable",
+        0x0E => "RecipientTable",
+        0x0F => "SearchTableIndex",
+        _ => $"Unknown(0x{nidType:X2})"
+    };
+}
