@@ -1633,11 +1633,20 @@ namespace IxsaTra
                                     '/',
                                     '\\');
 
+                            int suffixStart =
+                                normalizedSource.Length -
+                                normalizedFileName.Length;
+
+                            // The suffix must be the whole name or start at a path
+                            // separator, so 12.jpg does not match 2.jpg.
                             if (normalizedSource
                                 .EndsWith(
                                     normalizedFileName,
                                     StringComparison
-                                        .OrdinalIgnoreCase))
+                                        .OrdinalIgnoreCase) &&
+                                (suffixStart == 0 ||
+                                 normalizedSource[suffixStart - 1] == '/' ||
+                                 normalizedSource[suffixStart - 1] == '\\'))
                             {
                                 return attachment;
                             }

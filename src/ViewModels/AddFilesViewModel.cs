@@ -290,6 +290,7 @@ namespace IxsaTra.ViewModels
                 foreach (PstFileItem item in selectedItems)
                 {
                     PstFiles.Remove(item);
+                    _selectedPstFiles.Remove(item.FilePath);
                 }
 
                 UpdateCommonPath();
@@ -914,10 +915,13 @@ namespace IxsaTra.ViewModels
                     OnPropertyChanged(nameof(IsConfiguredProfile));
 
                     // Turning the profile on resets the option. If the option already has that
-                    // value, the setter changes nothing and no load runs here.
+                    // value, the setter changes nothing, so the load is started here.
                     if (value)
                     {
-                        SelectedProfileOption = "New Outlook Profile for pstfiles-iter1";
+                        if (_selectedProfileOption == "New Outlook Profile for pstfiles-iter1")
+                            HandleProfileSelection();
+                        else
+                            SelectedProfileOption = "New Outlook Profile for pstfiles-iter1";
                     }
                 }
             }
@@ -1675,10 +1679,15 @@ namespace IxsaTra.ViewModels
 
                 OnPropertyChanged(nameof(PstFiles));
             }
+            catch (OperationCanceledException)
+            {
+                // Stop ends the repair loop; it is not a failed repair.
+                throw;
+            }
             catch (Exception ex)
             {
-                // Any exception in the repair becomes a Failed remark and is logged, so callers do
-                // not see it as an exception.
+                // Any other exception in the repair becomes a Failed remark and is logged, so
+                // callers do not see it as an exception.
                 file.Remark = "Failed: Please share this file to our customer support: Support@vendor.example";
                 OnPropertyChanged(nameof(PstFiles));
 

@@ -168,9 +168,9 @@ namespace Aspose.Email.Mapi
         public string FileName => Properties.GetString(0x3704);
         public byte[] BinaryData => Properties.GetBytes(0x3701);
 
-        /// <summary>Rendered inside the body: a content id or location, or the hidden or MHTML-reference flag.</summary>
+        /// <summary>Rendered inside the body: the attach flags (0x3714) carry the rendered-in-body bit, or the attachment is hidden (0x7FFE). No flags means not inline.</summary>
         public bool IsInline =>
-            (Properties.GetInt(0x3714) & 0x4) != 0
+            ((Properties.GetInt(0x3714) ?? 0) & 0x4) != 0
             || Properties.Find(0x7FFE, PropType.Boolean)?.GetBoolean() == true;
 
         public string GetPropertyString(long propertyTag) =>
