@@ -1,5 +1,6 @@
 using Aspose.Email.Mapi;
 using Aspose.Email.Storage.Pst;
+using Ganss.Xss;
 using IxsaTra.ToolDetails;
 using IxsaTra.ViewModels;
 using System.ComponentModel;
@@ -26,6 +27,16 @@ namespace IxsaTra
         private readonly Dictionary<string, MapiAttachment> _previewAttachments = new Dictionary<string, MapiAttachment>();
         private readonly Dictionary<string, string> _previewAttachmentFiles = new Dictionary<string, string>();
         private string _previewTempFolder;
+
+        // The preview page allows script, so the email's own markup loses script, event handlers
+        // and script links; inline images (data:), mail links and style sheets stay.
+        private static readonly HtmlSanitizer MailHtmlSanitizer = new HtmlSanitizer
+        {
+            AllowedSchemes = { "data", "mailto" },
+            AllowedTags = { "style" }
+        };
+
+        private static readonly string PreviewHtmlFolder = Path.Combine(Path.GetTempPath(), "IxsaTra", "HtmlPreview");
 
         public MainWindow()
         {
@@ -93,6 +104,10 @@ namespace IxsaTra
 
                 // ALWAYS LOAD MODEL FIRST
                 await _viewModel.LoadSelectedMailAsync(selectedItem);
+
+                // A later selection has taken over the preview.
+                if (_viewModel.LoadingMailItem != selectedItem)
+                    return;
 
                 if (_viewModel.SelectedFolder == null)
                     return;
@@ -526,13 +541,15 @@ namespace IxsaTra
                     "<div class=\"separator\"></div>");
 
                 html.Append(
-                    BuildSpecialItemPreview(message));
+                    MailHtmlSanitizer.Sanitize(BuildSpecialItemPreview(message)));
 
                 html.Append(
                     "<div class=\"mail-body\">");
 
-                html.Append(
-                    GetBestMessageBody(message));
+                // A calendar item's body is already shown in its calendar card.
+                if (message.SupportedType != MapiItemType.Calendar)
+                    html.Append(
+                        MailHtmlSanitizer.Sanitize(GetBestMessageBody(message)));
 
                 html.Append(
                     "</div>");
@@ -905,15 +922,7 @@ namespace IxsaTra
                         // embedded images,
                         // and resource attachments
 
-                        string contentId =
-                            attachment
-                                .GetPropertyString(
-                                    MapiPropertyTag
-                                        .PR_ATTACH_CONTENT_ID);
-
-                        if (attachment.IsInline ||
-                            !string.IsNullOrWhiteSpace(
-    contentId))
+                        if (attachment.IsInline)
                         {
                             continue;
                         }
@@ -1853,19 +1862,23 @@ namespace IxsaTra
                 // http://example.com
                 // https://example.com
                 //
-                // Does NOT match URLs already inside:
+                // Does NOT match URLs inside a tag, a style sheet or
+                // a link's text:
                 // href="..."
-                // href='...'
                 // src="..."
+                // url(...)
 
                 string pattern =
-                    "(?<![\"'>=])(https?://[^\\s<\"']+)";
+                    "(<style\\b.*?</style>|<a\\b.*?</a>|<[^>]*>)|(?<![\"'>=])(https?://[^\\s<\"']+)";
 
                 return Regex.Replace(
                     html,
                     pattern,
                     match =>
                     {
+                        if (match.Groups[1].Success)
+                            return match.Value;
+
                         var url =
                             match.Value.TrimEnd(
                                 '.',
@@ -1880,14 +1893,23 @@ namespace IxsaTra
                             url))
                             return match.Value;
 
+                        // The text may already be entity-encoded.
+                        string trailing =
+                            match.Value.Substring(url.Length);
+
+                        url =
+                            System.Net.WebUtility.HtmlDecode(url);
+
                         return
                             "<a href=\""
                             + HtmlEncode(url)
                             + "\">"
                             + HtmlEncode(url)
-                            + "</a>";
+                            + "</a>"
+                            + trailing;
                     },
-                    RegexOptions.IgnoreCase);
+                    RegexOptions.IgnoreCase |
+                    RegexOptions.Singleline);
             }
             catch (Exception ex)
             {
@@ -2413,17 +2435,7 @@ namespace IxsaTra
                             return;
                         }
 
-                        if (attachmentType.Equals(
-                            "image",
-                            StringComparison.OrdinalIgnoreCase))
-                        {
-                            ShowImageAttachment(
-                                filePath);
-
-                            return;
-                        }
-
-                        // Only open files saved into the preview folder
+                        // Only show or open files saved into the preview folder
                         string previewFolder =
                             _previewTempFolder;
 
@@ -2432,6 +2444,16 @@ namespace IxsaTra
                                 Path.GetFullPath(previewFolder) + Path.DirectorySeparatorChar,
                                 StringComparison.OrdinalIgnoreCase))
                         {
+                            return;
+                        }
+
+                        if (attachmentType.Equals(
+                            "image",
+                            StringComparison.OrdinalIgnoreCase))
+                        {
+                            ShowImageAttachment(
+                                filePath);
+
                             return;
                         }
 
@@ -2535,6 +2557,13 @@ namespace IxsaTra
                 }
 
                 _previewTempFolder = null;
+
+                // The preview pages written by NavigateBrowserToHtml go too.
+                if (Directory.Exists(PreviewHtmlFolder))
+                {
+                    foreach (string page in Directory.GetFiles(PreviewHtmlFolder, "preview_*.html"))
+                        File.Delete(page);
+                }
             }
             catch (Exception ex)
             {
@@ -2690,10 +2719,7 @@ namespace IxsaTra
         {
             try
             {
-                var tempFolder = Path.Combine(
-                    Path.GetTempPath(),
-                    "IxsaTra",
-                    "HtmlPreview");
+                var tempFolder = PreviewHtmlFolder;
 
                 Directory.CreateDirectory(
                     tempFolder);

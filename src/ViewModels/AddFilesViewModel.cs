@@ -368,8 +368,9 @@ namespace IxsaTra.ViewModels
             }
         }
         /// <summary>
-        /// Walks up from the first directory until every other one starts with it, e.g. C:\a\b and
-        /// C:\a\c give C:\a. Paths on different drives reach the root and give an empty string.
+        /// Walks up from the first directory until it is every other one or a parent of it, e.g.
+        /// C:\a\b and C:\a\c give C:\a. Paths on different drives reach the root and give an
+        /// empty string.
         /// </summary>
         private string GetCommonDirectory(string[] directories)
         {
@@ -382,7 +383,8 @@ namespace IxsaTra.ViewModels
 
                 foreach (string directory in directories.Skip(1))
                 {
-                    while (!directory.StartsWith(common, StringComparison.OrdinalIgnoreCase))
+                    while (!directory.Equals(common, StringComparison.OrdinalIgnoreCase) &&
+                           !directory.StartsWith(common.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     {
                         string parent = Path.GetDirectoryName(common);
 
@@ -2156,9 +2158,9 @@ namespace IxsaTra.ViewModels
                     {
                         throw;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        CLogger.GetObject();
+                        CLogger.GetObject().WriteLog(ex.Message, CLogger.GetLineNumber(), nameof(ScanPstHealthAsync));
                         return false;
                     }
                 }, cancellationToken);
@@ -2167,9 +2169,9 @@ namespace IxsaTra.ViewModels
             {
                 throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                CLogger.GetObject();
+                CLogger.GetObject().WriteLog(ex.Message, CLogger.GetLineNumber(), nameof(ScanPstHealthAsync));
                 return false;
             }
         }

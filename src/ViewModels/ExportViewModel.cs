@@ -550,8 +550,13 @@ namespace IxsaTra.ViewModels
                 }
 
                 // The split parts are named after the repaired name without its extension, for
-                // example "a.repaired101500_part1.pst".
-                List<string> createdFiles = SplitPstBySize( tempFilteredPath, Path.GetFileNameWithoutExtension(repairedName), splitSize, splitSizeUnit);
+                // example "a.repaired101500_part1.pst". If parts of that name exist, _1, _2 and so
+                // on are appended, as for a single file: "a.repaired101500_1_part1.pst".
+                string partsName = Path.GetFileNameWithoutExtension(repairedName);
+                for (int partsIndex = 1; Directory.GetFiles(DestinationPath, partsName + "_part*.pst").Length > 0; partsIndex++)
+                    partsName = Path.GetFileNameWithoutExtension(repairedName) + "_" + partsIndex;
+
+                List<string> createdFiles = SplitPstBySize( tempFilteredPath, partsName, splitSize, splitSizeUnit);
 
                 // The temporary file is removed whether or not the split produced any parts.
                 TryDeleteFile(tempFilteredPath);
@@ -1167,9 +1172,9 @@ namespace IxsaTra.ViewModels
             {
                 string sourceName = Path.GetFileNameWithoutExtension(sourcePstPath);
                 // The name carries the local time of day only, so two exports of the same source
-                // within one second get the same base name. The suffix loop in ExportSinglePst
-                // covers that case only when the file is not split. Example: "inbox.pst" at
-                // 10:15:00 becomes "inbox.repaired101500.pst".
+                // within one second get the same base name. The suffix loops in ExportSinglePst
+                // cover that case. Example: "inbox.pst" at 10:15:00 becomes
+                // "inbox.repaired101500.pst".
                 string timeOnly = DateTime.Now.ToString("HHmmss");
 
                 return sourceName + ".repaired" + timeOnly + ".pst";

@@ -31,6 +31,9 @@ namespace IxsaTra.ViewModels
 
         private CancellationTokenSource _cancellationTokenSource;
 
+        /// <summary>The preview row whose message was asked for last.</summary>
+        public PstPreviewItem LoadingMailItem { get; private set; }
+
 
         private int _totalSelectedPstItemCount;
 
@@ -432,6 +435,11 @@ namespace IxsaTra.ViewModels
                 if (!System.IO.File.Exists(pstPath))
                     return;
 
+                // A load still running for the folder selected before is cancelled.
+                _cancellationTokenSource?.Cancel();
+                _cancellationTokenSource = new CancellationTokenSource();
+                var previewToken = cancellationTokenForPreview();
+
                 // UI loader + clear first
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
@@ -513,10 +521,9 @@ namespace IxsaTra.ViewModels
                                         foreach (var messageInfo in messageInfos)
                                         {
                                             // The preview token is read on every message, so
-                                            // cancelling _cancellationTokenSource stops
-                                            // enumeration partway through. When there is no
-                                            // source, the token is None and it never cancels.
-                                            cancellationTokenForPreview().ThrowIfCancellationRequested();
+                                            // selecting another folder stops this enumeration
+                                            // partway through.
+                                            previewToken.ThrowIfCancellationRequested();
 
                                             try
                                             {
@@ -559,6 +566,8 @@ namespace IxsaTra.ViewModels
                         return new List<PstPreviewItem>();
                     }
                 });
+
+                previewToken.ThrowIfCancellationRequested();
 
                 // Bind UI from UI-thread
                 await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -1407,6 +1416,7 @@ namespace IxsaTra.ViewModels
                         // Any earlier tree for the same path is removed first, so reloading a file
                         // replaces its entry instead of adding a second root.
                         RemoveTreeForPst(repairedPath);
+                        RegisterPstSelectionHandler(pstNode);
                         FolderTree.Add(pstNode);
                         // This is called after the Add, so a freshly checked root is counted when
                         // Select-All is recomputed.
@@ -2356,6 +2366,8 @@ namespace IxsaTra.ViewModels
                 if (string.IsNullOrWhiteSpace(selectedItem.EntryId))
                     return;
 
+                LoadingMailItem = selectedItem;
+
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     try
@@ -2452,6 +2464,10 @@ namespace IxsaTra.ViewModels
                                     {
                                         try
                                         {
+                                            // A later selection's details are not overwritten.
+                                            if (LoadingMailItem != selectedItem)
+                                                return;
+
                                             SelectedMailSubject = message.Subject ?? string.Empty;
 
                                             SelectedMailFrom = BuildSenderText(message);
