@@ -209,27 +209,27 @@ namespace IxsaTra.Models
 
                     FileEof =
                         ansiHeader
-                            ? ReadUInt32(184)
+                            ? ReadUInt32(168)
                             : ReadUInt64(184),
 
                     NbtBid =
                         ansiHeader
-                            ? ReadUInt32(200)
+                            ? ReadUInt32(184)
                             : ReadUInt64(216),
 
                     NbtIb =
                         ansiHeader
-                            ? ReadUInt32(204)
+                            ? ReadUInt32(188)
                             : ReadUInt64(224),
 
                     BbtBid =
                         ansiHeader
-                            ? ReadUInt32(208)
+                            ? ReadUInt32(192)
                             : ReadUInt64(232),
 
                     BbtIb =
                         ansiHeader
-                            ? ReadUInt32(212)
+                            ? ReadUInt32(196)
                             : ReadUInt64(240),
 
                     HasRequiredLength = length >= 479

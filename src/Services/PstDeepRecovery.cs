@@ -4510,10 +4510,9 @@ namespace IxsaTra.Services
 
                         bool fallbackStrictPairExists = false;
 
-                        // The separately chosen roots count as compatible only when the NBT tree
-                        // scores above 0 against the selected BBT root's reachable entries.
-                        // ScoreNbtTree adds the entry count of every page it visits, so any
-                        // readable root page already scores above 0.
+                        // The separately chosen roots count as compatible only when some NBT
+                        // leaf entry links to a block the selected BBT root reaches, that is when
+                        // the tree scores more against those entries than against none.
                         if (selectedNbtRoot != null &&
                             selectedBbtRoot != null)
                         {
@@ -4542,7 +4541,16 @@ namespace IxsaTra.Services
                                     new HashSet<ulong>(),
                                     cancellationToken);
 
-                            if (nbtScore > 0)
+                            int unlinkedScore =
+                                ScoreNbtTree(
+                                    stream,
+                                    selectedNbtRoot,
+                                    nbtPages,
+                                    new Dictionary<ulong, BbtRepairEntry>(),
+                                    new HashSet<ulong>(),
+                                    cancellationToken);
+
+                            if (nbtScore > unlinkedScore)
                             {
                                 fallbackStrictPairExists = true;
                             }
@@ -5720,10 +5728,6 @@ namespace IxsaTra.Services
                         {
                             validEntries++;
                         }
-
-                        // Every entry that survives the NID checks counts, whether or not its BIDs
-                        // resolve. A leaf with any well-formed, ascending NID therefore passes.
-                        validEntries++;
                     }
 
                     return validEntries > 0;
@@ -7208,6 +7212,27 @@ namespace IxsaTra.Services
 
                         byte[] bitmap =
                             new byte[AmapBitmapSize];
+
+                        // The map on disk keeps the blocks and pages that no parsed B-tree page
+                        // lists, such as those of a damaged BBT page. Where it is unreadable,
+                        // nothing in its range is counted free.
+                        byte[] oldPage =
+                            new byte[AmapPageSize];
+
+                        stream.Position =
+                            checked((long)offset);
+
+                        if (ReadExactly(stream, oldPage) == AmapPageSize &&
+                            oldPage[496] == PtypeAmap &&
+                            oldPage[497] == PtypeAmap &&
+                            PstCrc32.Compute(oldPage, 0, AmapBitmapSize) == BitConverter.ToUInt32(oldPage, 500))
+                        {
+                            Buffer.BlockCopy(oldPage, 0, bitmap, 0, AmapBitmapSize);
+                        }
+                        else
+                        {
+                            Array.Fill(bitmap, (byte)0xFF);
+                        }
 
                         // The first byte is always marked allocated.
                         bitmap[0] = 0xFF;

@@ -25,6 +25,7 @@ namespace IxsaTra.Services
         private const byte PlatformAccessValue = 0x01;
 
         private const int RootFileEofOffset = 184;
+        private const int AnsiRootFileEofOffset = 168;
         private const int SentinelOffset = 512;
         private const int CryptMethodOffset = 513;
 
@@ -610,6 +611,9 @@ namespace IxsaTra.Services
                     ex.Message,
                     692,
                     "WriteHeader");
+
+                // A header that never reached the disk is a failed repair for every caller.
+                throw;
             }
         }
 
@@ -748,17 +752,29 @@ namespace IxsaTra.Services
                 }
 
                 // Rewritten from the file's actual size, e.g. a 271,360-byte file stores 271,360
-                // at offset 184.
+                // at offset 184, or in 4 bytes at offset 168 in an ANSI file.
                 ulong nRealFileLength = (ulong)fileInfo.Length;
 
                 /*
                     Root.ibFileEof
                     Actual allocated file length.
                 */
-                WriteUInt64(
-                    buffer,
-                    RootFileEofOffset,
-                    nRealFileLength);
+                ushort nVersion = PstHeader.FromBytes(buffer, buffer.Length).Version;
+
+                if (nVersion == 14 || nVersion == 15)
+                {
+                    WriteUInt32(
+                        buffer,
+                        AnsiRootFileEofOffset,
+                        (uint)nRealFileLength);
+                }
+                else
+                {
+                    WriteUInt64(
+                        buffer,
+                        RootFileEofOffset,
+                        nRealFileLength);
+                }
 
                 /*
                     Sentinel must be 0x80 for stable PST access.

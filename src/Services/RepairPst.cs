@@ -406,15 +406,14 @@ namespace IxsaTra.Services
 
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        // If header synchronization fails, the output is deleted and control falls
-                        // through to the rebuild step. The same happens when the Aspose check
-                        // fails: the file is kept for now, but RebuildIntoFreshPstAsync deletes
-                        // that same target path before it builds a new one.
+                        // If header synchronization or the Aspose check fails, the file is moved
+                        // back to the candidate's path and control falls through to the rebuild
+                        // step, which tries that candidate first.
                         if (!await Task.Run(
                             () => SynchronizeFinalPstHeader(finalOutputPath, cancellationToken),
                             cancellationToken))
                         {
-                            DeleteWorkingFile(finalOutputPath);
+                            File.Move(finalOutputPath, bestCandidatePath, overwrite: true);
                             CLogger.GetObject().WriteLog(
                                 "FINAL CANDIDATE REJECTED | Header synchronization failed | " + bestCandidatePath,
                                 453,
@@ -422,8 +421,9 @@ namespace IxsaTra.Services
                         }
                         else if (!await ValidateWithAsposeAsync(finalOutputPath, cancellationToken))
                         {
+                            File.Move(finalOutputPath, bestCandidatePath, overwrite: true);
                             CLogger.GetObject().WriteLog(
-                                "FINAL CANDIDATE ASPOSE VALIDATION FAILED | Retaining output anyway for structural fallback | " + finalOutputPath,
+                                "FINAL CANDIDATE ASPOSE VALIDATION FAILED | Kept for the rebuild | " + bestCandidatePath,
                                 466,
                                 "RepairAsync");
                         }
@@ -3516,10 +3516,10 @@ namespace IxsaTra.Services
                 // Enumerate subfolders of the current parent folder
                 List<FolderInfo> childFolders = PstFolderHelper.GetSafeSubFolders(sourceParent);
                 
-                // An empty or missing child list triggers a raw scan of every message node in the
-                // file. This can happen at every leaf folder, and each time the matches are added
-                // to a "Recovered Orphans" folder under that target folder.
-                if (childFolders == null || childFolders.Count == 0)
+                // A missing child list, or an empty one from a folder that has subfolders, triggers
+                // a raw scan of every message node in the file. The matches are added to a
+                // "Recovered Orphans" folder under that target folder. A leaf folder scans nothing.
+                if (childFolders == null || (childFolders.Count == 0 && sourceParent.HasSubFolders))
                 {
                     CLogger.GetObject().WriteLog("Subfolder enumeration warning in " + SafeFolderName(sourceParent) + " -> Falling back to raw NBT/BBT parsing.", 4089, "RebuildFolderRecursive");
                     try

@@ -213,6 +213,8 @@ namespace Aspose.Email.Storage.Pst
 
         public int ContentCount => _store.GetProperties(Nid).GetInt(0x3602) ?? 0;
 
+        public bool HasSubFolders => _store.GetProperties(Nid).Find(0x360A, PropType.Boolean)?.GetBoolean() == true;
+
         public byte[] EntryId => _store.EntryId(Nid);
 
         /// <summary>The subfolders as they are now, in the hierarchy table's order; a row whose folder node is missing throws.</summary>

@@ -89,6 +89,37 @@ namespace IxsaTra.Tests
         }
 
         [Fact]
+        public void Ansi_header_is_read_and_repaired_at_its_own_offsets()
+        {
+            byte[] file = new byte[0x5000];
+            BitConverter.GetBytes(0x4E444221u).CopyTo(file, 0);
+            BitConverter.GetBytes((ushort)0x4D53).CopyTo(file, 8);
+            BitConverter.GetBytes((ushort)14).CopyTo(file, 10);
+            BitConverter.GetBytes((ushort)14).CopyTo(file, 12);
+            file[14] = 1;
+            file[15] = 1;
+            BitConverter.GetBytes(0x4800u).CopyTo(file, 168);
+            BitConverter.GetBytes(0x21u).CopyTo(file, 184);
+            BitConverter.GetBytes(0x4600u).CopyTo(file, 188);
+            BitConverter.GetBytes(0x23u).CopyTo(file, 192);
+            BitConverter.GetBytes(0x4A00u).CopyTo(file, 196);
+            BitConverter.GetBytes(PstCrc32.Compute(file, 8, 471)).CopyTo(file, 4);
+            string path = Path.Combine(Folder, "ansi.pst");
+            File.WriteAllBytes(path, file);
+
+            var header = new PstHeaderAnalyzer().Analyze(path);
+            Assert.Equal(0x4800UL, header.FileEof);
+            Assert.Equal((0x21UL, 0x4600UL, 0x23UL, 0x4A00UL), (header.NbtBid, header.NbtIb, header.BbtBid, header.BbtIb));
+
+            string working = Path.Combine(Folder, "work", "ansi.pst");
+            Assert.True(new PstHeaderRepairer().Repair(path, working).Success);
+            byte[] repaired = File.ReadAllBytes(working);
+            Assert.Equal(file.AsSpan(184, 16).ToArray(), repaired.AsSpan(184, 16).ToArray());
+            Assert.Equal((uint)file.Length, BitConverter.ToUInt32(repaired, 168));
+            Assert.Equal(PstCrc32.Compute(repaired, 8, 471), BitConverter.ToUInt32(repaired, 4));
+        }
+
+        [Fact]
         public void Repairer_refuses_what_it_cannot_use()
         {
             var repairer = new PstHeaderRepairer();
