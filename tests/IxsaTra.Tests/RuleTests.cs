@@ -1,6 +1,10 @@
 using Aspose.Email.Storage.Pst;
+using IxsaTra.Models.Bbt;
+using IxsaTra.Models.Nbt;
 using IxsaTra.Models.Recovery;
 using IxsaTra.Services;
+using IxsaTra.Services.Bbt;
+using IxsaTra.Services.Nbt;
 using Xunit;
 
 namespace IxsaTra.Tests
@@ -69,6 +73,47 @@ namespace IxsaTra.Tests
             using var cancelled = new CancellationTokenSource();
             cancelled.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => forensic.RecoverAsync(damaged, output, cancelled.Token));
+        }
+
+        [Fact]
+        public void BTree_parsers_and_searcher_follow_leaf_and_branch_pages()
+        {
+            string path = Written("trees");
+            var nbt = new NbtParser().Parse(path, CancellationToken.None);
+            var bbt = new BbtParser().Parse(path, CancellationToken.None);
+
+            Assert.Contains(nbt, p => p.Level == 1);
+            Assert.Contains(bbt, p => p.Level == 1);
+            Assert.All(bbt.Where(p => p.Level == 1).SelectMany(p => p.Entries), e => Assert.Contains(bbt, p => p.Offset == e.Ib && p.Level == 0));
+            Assert.All(bbt.Where(p => p.Level == 0).SelectMany(p => p.Entries), e => Assert.True(e.IsValid));
+            Assert.Empty(new BbtCorruptionDetector().Detect(bbt));
+            Assert.Empty(new NbtCorruptionDetector().Detect(nbt));
+
+            var lastNode = nbt.Where(p => p.Level == 0).SelectMany(p => p.Entries).MaxBy(e => e.Nid);
+            var lastBlock = bbt.Where(p => p.Level == 0).SelectMany(p => p.Entries).MaxBy(e => e.Bid);
+            using var reader = new NdbReader(File.OpenRead(path), true);
+            using var searcher = new IxsaTra.Services.RawPst.BTreeSearcher(path);
+            Assert.Equal(reader.FindNode((uint)lastNode.Nid).Value.Data, searcher.FindNbtEntry(lastNode.Nid).Value.dataBid);
+            Assert.Equal((lastBlock.Ib, (uint)lastBlock.Cb), searcher.FindBbtEntry(lastBlock.Bid));
+            var folders = searcher.GetAllFolderNidsWithParents();
+            Assert.All(folders, f => Assert.InRange(f.NId & 0x1F, 2UL, 3UL));
+            using var pst = PersonalStorage.FromFile(path);
+            Assert.Contains(folders, f => f.NId == BitConverter.ToUInt32(pst.RootFolder.GetSubFolder("Inbox", true).EntryId, 20));
+        }
+
+        [Fact]
+        public void BTree_repair_rules_keep_valid_entries_and_pass_over_null_pages()
+        {
+            var duplicate = new BbtPage { Entries = { new BbtEntry { Bid = 8, Ib = 0, Cb = 64 }, new BbtEntry { Bid = 8, Ib = 0x4800, Cb = 64 } } };
+            Assert.Equal(0x4800UL, new BbtRepairer().Repair(new[] { duplicate }).Single().Entries.Single().Ib);
+
+            var bbtWithNulls = new List<BbtPage> { null, new BbtPage { Entries = { null, new BbtEntry { Bid = 8 } } } };
+            Assert.Equal(new ulong[] { 12 }, new BbtTreeRebuilder().FindMissingBids(bbtWithNulls, new ulong[] { 8, 12 }));
+
+            var nbtWithNulls = new List<NbtPage> { null, new NbtPage { Entries = null }, new NbtPage { Entries = { null, new NbtEntry { Nid = 0x42, NidParent = 0x62 } } } };
+            Assert.Equal(new ulong[] { 0x42 }, new NbtTreeRebuilder().FindOrphanedNids(nbtWithNulls));
+            Assert.Equal(0x21UL, new NbtTreeRebuilder().Rebuild(nbtWithNulls).Single().Entries.Single().NidParent);
+            Assert.Equal(0x42UL, new NbtRepairer().Repair(nbtWithNulls).Single().Entries.Single().Nid);
         }
 
         [Fact]

@@ -78,7 +78,7 @@ namespace IxsaTra.Tests
             return path;
         }
 
-        /// <summary>Folder path to subjects, for every folder below the root that holds messages.</summary>
+        /// <summary>Folder path to subjects, for every folder below the root.</summary>
         public static Dictionary<string, string[]> Read(string path)
         {
             var result = new Dictionary<string, string[]>();
@@ -88,8 +88,7 @@ namespace IxsaTra.Tests
                 foreach (var child in folder.GetSubFolders())
                 {
                     string name = prefix + child.DisplayName;
-                    var subjects = child.EnumerateMessages().Select(m => m.Subject).ToArray();
-                    if (subjects.Length > 0) result[name] = subjects;
+                    result[name] = child.EnumerateMessages().Select(m => m.Subject).ToArray();
                     Walk(child, name + "\\");
                 }
             }

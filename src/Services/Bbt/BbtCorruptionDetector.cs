@@ -76,7 +76,8 @@ namespace IxsaTra.Services.Bbt
                             invalid = true;
                         }
 
-                        if (entry.Cb == 0 || entry.Cb > 8192)
+                        // Only leaf entries carry a size; branch entries point at child pages.
+                        if (page.Level == 0 && (entry.Cb == 0 || entry.Cb > 8192))
                         {
                             invalid = true;
                         }

@@ -40,9 +40,9 @@ namespace IxsaTra.Services.Bbt
 
                 long fileLength = stream.Length;
 
-                // Scanning starts at 0x234 and steps by whole pages, so only pages aligned to
-                // 0x234 plus a multiple of 512 are examined.
-                for (long offset = 0x234; offset + PageSize <= fileLength; offset += PageSize)
+                // Pages lie on 512-byte boundaries, so scanning starts at the first boundary after
+                // the 0x234-byte header and steps by whole pages.
+                for (long offset = 0x400; offset + PageSize <= fileLength; offset += PageSize)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
@@ -64,10 +64,10 @@ namespace IxsaTra.Services.Bbt
 
                     bool crcValid = ValidatePageCrc(page);
 
-                    // Level comes from byte 0x1F1; zero selects leaf parsing, anything else branch
-                    // parsing.
-                    int level = page.Length > 0x1F1
-                        ? page[0x1F1]
+                    // Level comes from byte 0x1EB (cLevel); zero selects leaf parsing, anything else
+                    // branch parsing.
+                    int level = page.Length > 0x1EB
+                        ? page[0x1EB]
                         : 0;
 
                     var entries = level == 0
@@ -89,13 +89,9 @@ namespace IxsaTra.Services.Bbt
             }
             catch (OperationCanceledException)
             {
-                // Cancellation is rethrown so the caller sees it; every other exception yields an
-                // empty list.
+                // Cancellation is rethrown so the caller sees it, as are I/O errors, so a file
+                // that cannot be read is not taken for one without pages.
                 throw;
-            }
-            catch
-            {
-                return [];
             }
         }
 
@@ -182,8 +178,10 @@ namespace IxsaTra.Services.Bbt
                 {
                     int entryOffset = index * BtEntrySize;
 
-                    ulong bid = ReadUInt64(page, entryOffset + 0);
-                    ulong ib = ReadUInt64(page, entryOffset + 8);
+                    // A branch entry is the lowest BID below the child (8 bytes), then the child
+                    // page's BID and file offset.
+                    ulong bid = ReadUInt64(page, entryOffset + 8);
+                    ulong ib = ReadUInt64(page, entryOffset + 16);
 
                     // Branch entries carry no size, so Cb is 0; later stages that reject Cb 0 will
                     // treat them as invalid.

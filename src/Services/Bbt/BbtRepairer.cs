@@ -46,11 +46,6 @@ namespace IxsaTra.Services.Bbt
                             continue;
                         }
 
-                        if (!usedBids.Add(entry.Bid))
-                        {
-                            continue;
-                        }
-
                         if (entry.Ib < 512)
                         {
                             continue;
@@ -59,6 +54,13 @@ namespace IxsaTra.Services.Bbt
                         // Zero-size entries are dropped, which removes every branch entry produced
                         // by the parser.
                         if (entry.Cb == 0)
+                        {
+                            continue;
+                        }
+
+                        // Only an entry kept here claims its BID, so a dropped entry does not
+                        // take a later valid one with it.
+                        if (!usedBids.Add(entry.Bid))
                         {
                             continue;
                         }

@@ -140,13 +140,17 @@ namespace IxsaTra.Services.Bbt
             {
                 var available = new HashSet<ulong>();
 
-                // Unlike the other methods, a null page or null entry here throws and is caught,
-                // returning an empty list.
+                // A null page or null entry is skipped, as in the other methods.
                 foreach (var page in bbtPages ?? [])
                 {
+                    if (page?.Entries is null)
+                    {
+                        continue;
+                    }
+
                     foreach (var entry in page.Entries)
                     {
-                        if (entry.Bid != 0)
+                        if (entry is not null && entry.Bid != 0)
                         {
                             available.Add(entry.Bid);
                         }

@@ -33,8 +33,8 @@ public sealed class NbtCorruptionDetector
                 return corruptedPages;
             }
 
-            // Duplicates are tracked across all pages, so the second and later copies of a NID are
-            // the ones flagged.
+            // Duplicates are tracked across all leaf pages, so the second and later copies of a NID
+            // are the ones flagged. Branch keys repeat the first NID of their child leaf.
             var seenNids = new HashSet<ulong>();
 
             foreach (var page in pages)
@@ -73,7 +73,7 @@ public sealed class NbtCorruptionDetector
                     }
 
                     // Check for duplicate NIDs
-                    if (!seenNids.Add(entry.Nid))
+                    if (page.Level == 0 && !seenNids.Add(entry.Nid))
                     {
                         entryCorrupted = true;
                     }

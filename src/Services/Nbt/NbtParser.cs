@@ -40,9 +40,9 @@ public sealed class NbtParser
             using var stream = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             long fileLength = stream.Length;
 
-            // Pages are read from this fixed starting offset in 512-byte steps; any tail shorter
-            // than a full page is not read.
-            long firstBlockPageOffset = 564;
+            // Pages lie on 512-byte boundaries, so they are read from the first boundary after the
+            // 564-byte header in 512-byte steps; any tail shorter than a full page is not read.
+            long firstBlockPageOffset = 1024;
 
             for (long pageOffset = firstBlockPageOffset; pageOffset + PageSize <= fileLength; pageOffset += PageSize)
             {
@@ -66,9 +66,9 @@ public sealed class NbtParser
                 }
 
                 bool crcValid = ValidatePageCrc(pageBuffer);
-                // Level comes from the byte after the page type; 0 selects leaf parsing, anything
-                // else branch parsing.
-                int level = pageBuffer.Length > PageTrailerOffset + 1 ? pageBuffer[PageTrailerOffset + 1] : 0;
+                // Level comes from cLevel, three bytes after the entry count; 0 selects leaf
+                // parsing, anything else branch parsing.
+                int level = pageBuffer.Length > PageDataSize + 3 ? pageBuffer[PageDataSize + 3] : 0;
 
                 var entries = level == 0
                     ? ParseLeafEntries(pageBuffer, pageOffset, fileLength)
@@ -89,11 +89,9 @@ public sealed class NbtParser
         }
         catch (OperationCanceledException)
         {
+            // Cancellation and I/O errors reach the caller, so a file that cannot be read is not
+            // taken for one without pages.
             throw;
-        }
-        catch
-        {
-            return new List<NbtPage>();
         }
     }
 

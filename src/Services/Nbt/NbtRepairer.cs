@@ -33,13 +33,13 @@ public sealed class NbtRepairer
                 return repairedPages;
             }
 
-            // The NID set spans all pages, so only the first occurrence of each NID survives, in
-            // input order.
+            // The NID set spans all leaf pages, so only the first occurrence of each NID survives,
+            // in input order. Branch keys repeat the first NID of their child and are not counted.
             var seenNids = new HashSet<ulong>();
 
             foreach (var page in pages)
             {
-                if (page == null)
+                if (page?.Entries == null)
                 {
                     continue;
                 }
@@ -48,7 +48,7 @@ public sealed class NbtRepairer
                 foreach (var entry in page.Entries)
                 {
                     // Null entries, zero NIDs and repeated NIDs are dropped, not just marked.
-                    if (entry == null || entry.Nid == 0 || !seenNids.Add(entry.Nid))
+                    if (entry == null || entry.Nid == 0 || (page.Level == 0 && !seenNids.Add(entry.Nid)))
                     {
                         continue;
                     }
@@ -86,8 +86,9 @@ public sealed class NbtRepairer
 
             return repairedPages;
         }
-        catch
+        catch (Exception ex)
         {
+            IxsaTra.loggers.CLogger.GetObject().WriteLog("NBT page repair failed: " + ex.Message, IxsaTra.loggers.CLogger.GetLineNumber(), nameof(Repair));
             return new List<NbtPage>();
         }
     }

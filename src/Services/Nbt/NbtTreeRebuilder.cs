@@ -45,7 +45,7 @@ public sealed class NbtTreeRebuilder
             // Only leaf pages contribute entries; branch pages are appended unchanged at the end.
             foreach (var page in pages)
             {
-                if (page == null || page.Level != 0)
+                if (page?.Entries == null || page.Level != 0)
                 {
                     continue;
                 }
@@ -141,8 +141,8 @@ public sealed class NbtTreeRebuilder
         }
         catch
         {
-            // Any failure yields an empty list, not the input pages.
-            return new List<NbtPage>();
+            // Any failure yields the input pages unchanged, so the node tree is not lost.
+            return pages?.Where(page => page != null).ToList() ?? new List<NbtPage>();
         }
     }
 
@@ -161,9 +161,9 @@ public sealed class NbtTreeRebuilder
             // parents.
             foreach (var page in pages ?? new List<NbtPage>())
             {
-                foreach (var entry in page.Entries)
+                foreach (var entry in page?.Entries ?? new List<NbtEntry>())
                 {
-                    if (entry.Nid != 0)
+                    if (entry != null && entry.Nid != 0)
                     {
                         allNids.Add(entry.Nid);
                     }
@@ -172,10 +172,11 @@ public sealed class NbtTreeRebuilder
 
             foreach (var page in pages ?? new List<NbtPage>())
             {
-                foreach (var entry in page.Entries)
+                foreach (var entry in page?.Entries ?? new List<NbtEntry>())
                 {
-                    // An entry whose parent is 0 is never reported as an orphan.
-                    if (entry.NidParent != 0 && !allNids.Contains(entry.NidParent))
+                    // An entry whose parent is 0 is never reported as an orphan; null pages and
+                    // entries are skipped, as in Rebuild.
+                    if (entry != null && entry.NidParent != 0 && !allNids.Contains(entry.NidParent))
                     {
                         orphans.Add(entry.Nid);
                     }

@@ -11,10 +11,11 @@ public class BTreeSearcher : IDisposable
 {
     /// <summary>
     /// Pages are 512 bytes; the trailer starts at 496, and the entry area ends at byte 488, where
-    /// the entry count is stored.
+    /// the entry count is stored. The page's level is byte 491.
     /// </summary>
     private const int PageSize = 512;
     private const int PageTrailerOffset = 496;
+    private const int PageLevelOffset = 491;
     private const int BtEntrySize = 24;
     /// <summary>
     /// NBT leaf entries are 32 bytes; intermediate entries and BBT entries are 24.
@@ -26,11 +27,11 @@ public class BTreeSearcher : IDisposable
 
     public BTreeSearcher(string pstPath)
     {
+        // The header is parsed through a separate handle first; a file under 512 bytes or with the
+        // wrong magic makes the constructor throw before the file is held open.
+        _header = PstHeader.Parse(pstPath);
         // FileShare.ReadWrite lets the file be opened while another handle is writing it.
         _fs = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        // The header is parsed through a separate handle; a file under 512 bytes or with the wrong
-        // magic makes the constructor throw.
-        _header = PstHeader.Parse(pstPath);
     }
 
     /// <summary>
@@ -61,8 +62,8 @@ public class BTreeSearcher : IDisposable
             byte[]? page = ReadPage(pageOffset);
             if (page == null) return null;
 
-            // A trailer level byte of 0 marks a leaf page.
-            if (page[PageTrailerOffset + 1] == 0)
+            // A level byte of 0 marks a leaf page.
+            if (page[PageLevelOffset] == 0)
                 return ScanNbtLeafPage(page, targetNid);
 
             ulong childOffset = FindNbtChildOffset(page, targetNid);
@@ -111,7 +112,7 @@ public class BTreeSearcher : IDisposable
             // Keeps the last entry whose key is at or below the target; with keys 10, 20, 30 and
             // target 25, the descent follows the entry keyed 20.
             if (key > (uint)targetNid) break;
-            lastChild = ReadUInt64(page, offset + 8);
+            lastChild = ReadUInt64(page, offset + 16);
         }
         return lastChild;
     }
@@ -141,7 +142,7 @@ public class BTreeSearcher : IDisposable
             byte[]? page = ReadPage(pageOffset);
             if (page == null) return null;
 
-            if (page[PageTrailerOffset + 1] == 0)
+            if (page[PageLevelOffset] == 0)
                 return ScanBbtLeafPage(page, targetBid);
 
             ulong childOffset = FindBbtChildOffset(page, targetBid);
@@ -184,7 +185,7 @@ public class BTreeSearcher : IDisposable
             if (offset + BtEntrySize > 488) break;
             ulong key = ReadUInt64(page, offset);
             if (key > targetBid) break;
-            lastChild = ReadUInt64(page, offset + 8);
+            lastChild = ReadUInt64(page, offset + 16);
         }
         return lastChild;
     }
@@ -242,7 +243,7 @@ public class BTreeSearcher : IDisposable
     }
 
     /// <summary>
-    /// Scans the entire NBT for all folder NIDs (types 2, 3, 4) without extra parent info.
+    /// Scans the entire NBT for all folder NIDs (normal and search folders, types 2 and 3) without extra parent info.
     /// </summary>
     public List<ulong> GetAllFolderNids()
     {
@@ -261,7 +262,7 @@ public class BTreeSearcher : IDisposable
 
     /// <summary>
     /// Scans NBT and returns tuples of (folderNid, parentNid), reading the parent value
-    /// stored in each folder entry (types 2, 3, 4).
+    /// stored in each folder entry (types 2 and 3).
     /// Also scans all physical pages via Scan Pages Approach to find folder NIDs not in NBT tree.
     /// </summary>
     public List<(ulong NId, ulong ParentNId)> GetAllFolderNidsWithParents()
@@ -299,9 +300,9 @@ public class BTreeSearcher : IDisposable
             while (offset + PageSize <= fileLen)
             {
                 if (_fs.Read(page, 0, PageSize) < PageSize) break;
-                // Byte 0x81 in the first trailer byte together with level 0 is taken to mark an
-                // NBT leaf page.
-                if (page[PageTrailerOffset] == 0x81 && page[PageTrailerOffset + 1] == 0)
+                // Byte 0x81 in the first trailer byte together with level 0 marks an NBT leaf
+                // page.
+                if (page[PageTrailerOffset] == 0x81 && page[PageLevelOffset] == 0)
                 {
                     // NBT leaf page
                     int eCount = page[488];
@@ -312,7 +313,7 @@ public class BTreeSearcher : IDisposable
                         if (entryOffset + NbtLeafEntrySize > 488) break;
                         uint nid = ReadUInt32(page, entryOffset);
                         byte nidType = (byte)(nid & 0x1F);
-                        if (nidType == 0x02 || nidType == 0x03 || nidType == 0x04)
+                        if (nidType == 0x02 || nidType == 0x03)
                         {
                             // NIDs 0x122 and 0x102 are excluded together with 0.
                             if (nid != 0x122 && nid != 0x102 && nid != 0)
@@ -350,7 +351,7 @@ public class BTreeSearcher : IDisposable
             byte[]? page = ReadPage(current);
             if (page == null) continue;
 
-            int trailerLevel = page[PageTrailerOffset + 1];
+            int trailerLevel = page[PageLevelOffset];
             int eCount = page[488];
 
             if (trailerLevel == 0)
@@ -362,7 +363,7 @@ public class BTreeSearcher : IDisposable
                     if (offset + NbtLeafEntrySize > 488) break;
                     uint nid = ReadUInt32(page, offset);
                     byte nidType = (byte)(nid & 0x1F);
-                    if (nidType == 0x02 || nidType == 0x03 || nidType == 0x04)
+                    if (nidType == 0x02 || nidType == 0x03)
                     {
                         if (nid != 0x122 && nid != 0x102 && nid != 0)
                         {
@@ -379,7 +380,7 @@ public class BTreeSearcher : IDisposable
             {
                 int offset = i * BtEntrySize;
                 if (offset + BtEntrySize > 488) break;
-                ulong childOffset = ReadUInt64(page, offset + 8);
+                ulong childOffset = ReadUInt64(page, offset + 16);
                 if (childOffset != 0)
                 {
                     children.Add(childOffset);
@@ -407,7 +408,7 @@ public class BTreeSearcher : IDisposable
             byte[]? page = ReadPage(current);
             if (page == null) continue;
 
-            int trailerLevel = page[PageTrailerOffset + 1];
+            int trailerLevel = page[PageLevelOffset];
             int eCount = page[488];
 
             if (trailerLevel == 0)
@@ -419,7 +420,7 @@ public class BTreeSearcher : IDisposable
                     if (offset + NbtLeafEntrySize > 488) break;
                     uint nid = ReadUInt32(page, offset);
                     byte nidType = (byte)(nid & 0x1F);
-                    if (nidType == 0x02 || nidType == 0x03 || nidType == 0x04)
+                    if (nidType == 0x02 || nidType == 0x03)
                     {
                         if (nid != 0x122 && nid != 0x102 && nid != 0)
                         {
@@ -437,7 +438,7 @@ public class BTreeSearcher : IDisposable
             {
                 int offset = i * BtEntrySize;
                 if (offset + BtEntrySize > 488) break;
-                ulong childOffset = ReadUInt64(page, offset + 8);
+                ulong childOffset = ReadUInt64(page, offset + 16);
                 if (childOffset != 0)
                 {
                     children.Add(childOffset);
@@ -482,7 +483,7 @@ public class BTreeSearcher : IDisposable
             byte[]? page = ReadPage(current);
             if (page == null) continue;
 
-            int trailerLevel = page[PageTrailerOffset + 1];
+            int trailerLevel = page[PageLevelOffset];
             int eCount = page[488];
 
             if (trailerLevel == 0)
@@ -508,7 +509,7 @@ public class BTreeSearcher : IDisposable
                 {
                     int offset = i * BtEntrySize;
                     if (offset + BtEntrySize > 488) break;
-                    ulong childOffset = ReadUInt64(page, offset + 8);
+                    ulong childOffset = ReadUInt64(page, offset + 16);
                     if (childOffset != 0)
                     {
                         children.Add(childOffset);

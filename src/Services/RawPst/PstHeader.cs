@@ -35,10 +35,10 @@ public class PstHeader
         }
         else
         {
-            header.RootNbtBid = BitConverter.ToUInt32(headerBuf, 0xC8);
-            header.RootNbtOffset = BitConverter.ToUInt32(headerBuf, 0xCC);
-            header.RootBbtBid = BitConverter.ToUInt32(headerBuf, 0xD0);
-            header.RootBbtOffset = BitConverter.ToUInt32(headerBuf, 0xD4);
+            header.RootNbtBid = BitConverter.ToUInt32(headerBuf, 0xB8);
+            header.RootNbtOffset = BitConverter.ToUInt32(headerBuf, 0xBC);
+            header.RootBbtBid = BitConverter.ToUInt32(headerBuf, 0xC0);
+            header.RootBbtOffset = BitConverter.ToUInt32(headerBuf, 0xC4);
         }
 
         return header;
