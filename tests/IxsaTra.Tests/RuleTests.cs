@@ -117,6 +117,41 @@ namespace IxsaTra.Tests
         }
 
         [Fact]
+        public void Structure_analysers_read_a_written_file_by_the_store_format()
+        {
+            string path = Written("structure");
+            byte[] file = File.ReadAllBytes(path);
+            var nbt = new NbtParser().Parse(path, CancellationToken.None);
+            var semantic = new IxsaTra.Services.Semantic.NbtSemanticAnalyzer();
+
+            Assert.Equal(TestPst.Folders.Values.Sum(s => s.Length), semantic.FindMessageNids(nbt).Count);
+            Assert.Equal(semantic.FindMessageNids(nbt).Count, semantic.ClassifyNodes(nbt)["NormalMessage"]);
+            using (var pst = PersonalStorage.FromFile(path))
+                Assert.Contains(BitConverter.ToUInt32(pst.RootFolder.GetSubFolder("Inbox", true).EntryId, 20), semantic.FindFolderNids(nbt));
+
+            var pages = new IxsaTra.Services.Content.PageStructureValidator();
+            Assert.True(pages.IsStructurallyValid(file.AsSpan((int)BitConverter.ToUInt64(file, 240), 512).ToArray()));
+            Assert.True(pages.IsStructurallyValid(file.AsSpan(0x4400, 512).ToArray()));
+
+            var scanned = new IxsaTra.Services.Forensic.RawPstScanner().Scan(path, CancellationToken.None);
+            Assert.Equal(nbt.Count, scanned.Count(b => b.Classification == "NBT Page"));
+        }
+
+        [Fact]
+        public void Structure_rules_report_every_overlap_and_pass_over_nulls()
+        {
+            var overlaps = new IxsaTra.Services.Content.InternalReferenceValidator().FindOverlaps(new (ulong, ulong)[] { (1000, 500), (1100, 10), (1200, 10) });
+            Assert.Equal(3, overlaps.Count);
+
+            var bbt = new[] { new BbtPage { Entries = { null, new BbtEntry { Bid = 8 } } } };
+            var nbt = new[] { new NbtPage { Entries = { new NbtEntry { Nid = 0x21, BidData = 8 }, new NbtEntry { Nid = 0x61, BidData = 12 } } } };
+            Assert.Equal(0x61UL, new IxsaTra.Services.CrossReference.ReferenceValidator().FindUnresolvableNbtEntries(nbt, bbt).Single().Nid);
+
+            var candidates = new[] { null, new PstRecoveryCandidate { Offset = 0x4600 } };
+            Assert.Single(new IxsaTra.Services.Forensic.RedundancyAnalyzer().FindAlternatives(candidates));
+        }
+
+        [Fact]
         public void SafeFolder_listing_keeps_the_first_of_each_name_and_drops_namelessFolders()
         {
             string path = Path.Combine(Folder, "names.pst");

@@ -46,8 +46,9 @@ namespace IxsaTra.Services.Content
         }
 
         /// <summary>
-        /// Only neighbours in offset order are compared. Each overlapping region is reported once.
-        /// Region (100, 50) overlaps (120, 10) because 150 &gt; 120.
+        /// In offset order, each region is compared with the earlier region that reaches furthest,
+        /// so one large region is reported with every region inside it. Each overlapping region
+        /// is reported once. Region (100, 50) overlaps (120, 10) because 150 &gt; 120.
         /// </summary>
         public List<(ulong Offset, ulong Size)> FindOverlaps(IEnumerable<(ulong Offset, ulong Size)> regions)
         {
@@ -56,18 +57,23 @@ namespace IxsaTra.Services.Content
 
             var overlaps = new List<(ulong Offset, ulong Size)>();
 
+            int furthest = 0;
+
             for (int i = 0; i < list.Count - 1; i++)
             {
-                var (offset, size) = list[i];
-                var (nextOffset, _) = list[i + 1];
+                var (offset, size) = list[furthest];
+                var (nextOffset, nextSize) = list[i + 1];
 
                 if (offset + size > nextOffset)
                 {
-                    if (!overlaps.Contains(list[i]))
-                        overlaps.Add(list[i]);
+                    if (!overlaps.Contains(list[furthest]))
+                        overlaps.Add(list[furthest]);
                     if (!overlaps.Contains(list[i + 1]))
                         overlaps.Add(list[i + 1]);
                 }
+
+                if (nextOffset + nextSize > offset + size)
+                    furthest = i + 1;
             }
 
             return overlaps;

@@ -9,6 +9,7 @@ namespace IxsaTra.Services.Content
     {
         private const int PageSize = 512;
         private const int PageTrailerOffset = 496;
+        private const int LevelOffset = 491;
         private const int WsigOffset = 498;
         private const int CrcOffset = 500;
 
@@ -24,9 +25,10 @@ namespace IxsaTra.Services.Content
                 if (!IsKnownPageType(ptype))
                     return false;
 
-                byte cLevel = page[PageTrailerOffset + 1];
-                // A level byte above 8 is treated as corrupt.
-                if (cLevel > 8)
+                // A B-tree page's level byte (cLevel) above 8 is treated as corrupt. Map pages hold
+                // bitmap data there.
+                byte cLevel = page[LevelOffset];
+                if ((ptype == 0x80 || ptype == 0x81) && cLevel > 8)
                     return false;
 
                 // CRC verification

@@ -78,9 +78,10 @@ namespace IxsaTra.Services.CrossReference
                 var bidSet = new HashSet<ulong>();
                 foreach (var page in bbtPages ?? new List<BbtPage>())
                 {
+                    // Null entries are passed over, as in FindOutOfRangeEntries.
                     foreach (var entry in page.Entries)
                     {
-                        if (entry.Bid != 0)
+                        if (entry != null && entry.Bid != 0)
                             bidSet.Add(entry.Bid);
                     }
                 }
@@ -89,7 +90,7 @@ namespace IxsaTra.Services.CrossReference
                 {
                     foreach (var entry in page.Entries)
                     {
-                        if (entry.BidData != 0 && !bidSet.Contains(entry.BidData))
+                        if (entry != null && entry.BidData != 0 && !bidSet.Contains(entry.BidData))
                             unresolvable.Add(entry);
                     }
                 }

@@ -13,11 +13,13 @@ namespace IxsaTra.Services.Forensic
     public sealed class RawPstScanner
     {
         /// <summary>
-        /// Pages are counted from byte 564, so the page at index n sits at 564 + 512·n. For
-        /// example, the third page starts at 1588.
+        /// Pages lie on 512-byte boundaries, so they are counted from the first one after the
+        /// 564-byte header: the page at index n sits at 1024 + 512·n. For example, the third page
+        /// starts at 2048.
         /// </summary>
         private const int HeaderSize = 564;
         private const int PageSize = 512;
+        private const int FirstPageOffset = (HeaderSize + PageSize - 1) / PageSize * PageSize;
 
         public List<PhysicalBlock> Scan(string pstPath, CancellationToken cancellationToken)
         {
@@ -32,9 +34,9 @@ namespace IxsaTra.Services.Forensic
                 using var fs = new FileStream(pstPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 long fileSize = fs.Length;
 
-                // The loop condition drops a trailing partial page. A 2000-byte file yields pages
-                // at 564 and 1076 only, because 1588 + 512 exceeds 2000.
-                for (long offset = HeaderSize; offset + PageSize <= fileSize; offset += PageSize)
+                // The loop condition drops a trailing partial page. A 2000-byte file yields the page
+                // at 1024 only, because 1536 + 512 exceeds 2000.
+                for (long offset = FirstPageOffset; offset + PageSize <= fileSize; offset += PageSize)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 

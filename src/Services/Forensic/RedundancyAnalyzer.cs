@@ -17,7 +17,11 @@ namespace IxsaTra.Services.Forensic
 
                 foreach (var candidate in candidates ?? new List<PstRecoveryCandidate>())
                 {
-                    // The strict greater-than keeps the earliest candidate when scores tie.
+                    // A null candidate is passed over. The strict greater-than keeps the earliest
+                    // candidate when scores tie.
+                    if (candidate == null)
+                        continue;
+
                     if (!bestByOffset.TryGetValue(candidate.Offset, out var existing) ||
                         candidate.TotalScore > existing.TotalScore)
                     {

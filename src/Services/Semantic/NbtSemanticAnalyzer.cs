@@ -36,9 +36,9 @@ public sealed class NbtSemanticAnalyzer
             {
                 foreach (var e in p.Entries)
                 {
-                    // Types 0x05 and 0x09 are the normal and associated message types listed in
+                    // Types 0x04 and 0x08 are the normal and associated message types listed in
                     // GetNidTypeLabel.
-                    if (e.NidType == 0x05 || e.NidType == 0x09)
+                    if (e.NidType == 0x04 || e.NidType == 0x08)
                     {
                         result.Add(e.Nid);
                     }
@@ -58,9 +58,9 @@ public sealed class NbtSemanticAnalyzer
             {
                 foreach (var e in p.Entries)
                 {
-                    // Types 0x03 and 0x04 are the normal and search folder types listed in
+                    // Types 0x02 and 0x03 are the normal and search folder types listed in
                     // GetNidTypeLabel.
-                    if (e.NidType == 0x03 || e.NidType == 0x04)
+                    if (e.NidType == 0x02 || e.NidType == 0x03)
                     {
                         result.Add(e.Nid);
                     }
@@ -80,7 +80,7 @@ public sealed class NbtSemanticAnalyzer
             {
                 foreach (var e in p.Entries)
                 {
-                    if (e.NidType == 0x06)
+                    if (e.NidType == 0x05)
                     {
                         result.Add(e.Nid);
                     }
@@ -96,21 +96,21 @@ public sealed class NbtSemanticAnalyzer
     /// </summary>
     private static string GetNidTypeLabel(byte nidType) => nidType switch
     {
-        0x01 => "HID (Internal)",
-        0x02 => "Internal",
-        0x03 => "NormalFolder",
-        0x04 => "SearchFolder",
-        0x05 => "NormalMessage",
-        0x06 => "Attachment",
-        0x07 => "SearchUpdateQueue",
-        0x08 => "SearchCriteria",
-        0x09 => "AssocMessage (FAI)",
-        0x0A => "ContentsTable",
-        0x0B => "AssocContentsTable",
-        0x0C => "SearchContentsTable",
-        0x0D => "AttachmentTable",
-        0x0E => "RecipientTable",
-        0x0F => "SearchTableIndex",
+        0x00 => "HID (Internal)",
+        0x01 => "Internal",
+        0x02 => "NormalFolder",
+        0x03 => "SearchFolder",
+        0x04 => "NormalMessage",
+        0x05 => "Attachment",
+        0x06 => "SearchUpdateQueue",
+        0x07 => "SearchCriteria",
+        0x08 => "AssocMessage (FAI)",
+        0x0E => "ContentsTable",
+        0x0F => "AssocContentsTable",
+        0x10 => "SearchContentsTable",
+        0x11 => "AttachmentTable",
+        0x12 => "RecipientTable",
+        0x13 => "SearchTableIndex",
         _ => $"Unknown(0x{nidType:X2})"
     };
 }
