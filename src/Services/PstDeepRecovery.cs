@@ -7618,8 +7618,9 @@ namespace IxsaTra.Services
                         int bitIndex =
                             checked((int)(bit % AmapBitsPerByte));
 
+                        // The first 64-byte unit of each byte is its most significant bit.
                         bitmap[byteIndex] |=
-                            (byte)(1 << bitIndex);
+                            (byte)(0x80 >> bitIndex);
                     }
 
                     // Continues in the next AMap's range when the block crosses an AMap boundary.
@@ -7672,7 +7673,7 @@ namespace IxsaTra.Services
 
                     bool allocated =
                         (bitmap[byteIndex] &
-                            (byte)(1 << bitIndex)) != 0;
+                            (byte)(0x80 >> bitIndex)) != 0;
 
                     if (!allocated)
                     {

@@ -40,6 +40,36 @@ namespace IxsaTra.Tests
         }
 
         [Fact]
+        public async Task Deep_stage_rebuilds_allocation_maps_that_keep_every_live_block()
+        {
+            static bool Allocated(byte[] f, ulong ib) => (f[0x4400 + (int)((ib - 0x4400) / 512)] & (0x80 >> (int)((ib - 0x4400) / 64 % 8))) != 0;
+            async Task<byte[]> Recover(string name, Action<byte[]> damage)
+            {
+                string damaged = Written(name, f => { Array.Clear(f, 216, 32); damage(f); });
+                return File.ReadAllBytes(await new PstDeepRecovery().TryRecoverAsync(damaged, Path.Combine(Folder, name), name, CancellationToken.None));
+            }
+
+            // A BBT leaf whose entry count is broken: the old map keeps its blocks.
+            ulong unlisted = 0;
+            byte[] kept = await Recover("unlisted", f =>
+            {
+                int leaf = Enumerable.Range(0, f.Length / 512).Select(i => i * 512).Where(p => p >= 0x4400 && f[p + 496] == 0x80 && f[p + 491] == 0).ElementAt(1);
+                unlisted = BitConverter.ToUInt64(f, leaf + 8);
+                f[leaf + 488] = 99;
+            });
+            Assert.True(Allocated(kept, unlisted));
+
+            // An old map that lost every block: each listed block is marked again, first unit first.
+            byte[] remarked = await Recover("wiped", f =>
+            {
+                Array.Clear(f, 0x4401, 495);
+                BitConverter.GetBytes(PstCrc32.Compute(f, 0x4400, 496)).CopyTo(f, 0x4400 + 500);
+            });
+            var blocks = new BbtParser().Parse(Written("blocks"), CancellationToken.None).Where(p => p.Level == 0).SelectMany(p => p.Entries);
+            Assert.All(blocks, b => Assert.True(Allocated(remarked, b.Ib)));
+        }
+
+        [Fact]
         public async Task Forensic_stage_reports_its_run_and_accepts_only_a_validated_output()
         {
             var forensic = new ForensicRecoveryService();
