@@ -91,21 +91,18 @@ namespace IxsaTra.Tests
         [Fact]
         public void Ansi_header_is_read_and_repaired_at_its_own_offsets()
         {
-            byte[] file = new byte[0x5000];
-            BitConverter.GetBytes(0x4E444221u).CopyTo(file, 0);
-            BitConverter.GetBytes((ushort)0x4D53).CopyTo(file, 8);
-            BitConverter.GetBytes((ushort)14).CopyTo(file, 10);
-            BitConverter.GetBytes((ushort)14).CopyTo(file, 12);
-            file[14] = 1;
-            file[15] = 1;
-            BitConverter.GetBytes(0x4800u).CopyTo(file, 168);
-            BitConverter.GetBytes(0x21u).CopyTo(file, 184);
-            BitConverter.GetBytes(0x4600u).CopyTo(file, 188);
-            BitConverter.GetBytes(0x23u).CopyTo(file, 192);
-            BitConverter.GetBytes(0x4A00u).CopyTo(file, 196);
-            BitConverter.GetBytes(PstCrc32.Compute(file, 8, 471)).CopyTo(file, 4);
-            string path = Path.Combine(Folder, "ansi.pst");
-            File.WriteAllBytes(path, file);
+            string path = WriteHeaderFile("ansi.pst", 0x5000, f =>
+            {
+                f[10] = 14;
+                f[12] = 14;
+                BitConverter.GetBytes(0x4800u).CopyTo(f, 168);
+                BitConverter.GetBytes(0x21u).CopyTo(f, 184);
+                BitConverter.GetBytes(0x4600u).CopyTo(f, 188);
+                BitConverter.GetBytes(0x23u).CopyTo(f, 192);
+                BitConverter.GetBytes(0x4A00u).CopyTo(f, 196);
+                BitConverter.GetBytes(PstCrc32.Compute(f, 8, 471)).CopyTo(f, 4);
+            });
+            byte[] file = File.ReadAllBytes(path);
 
             var header = new PstHeaderAnalyzer().Analyze(path);
             Assert.Equal(0x4800UL, header.FileEof);
