@@ -48,7 +48,7 @@ namespace IxsaTra
                 DataContext = _viewModel;
 
                 InitializeLicenseStatus();
-                Title = CToolDetails.ToolTile;
+                Title = CToolDetails.ToolTitle;
 
                 if (DataContext is MainViewModel mainViewModel)
                 {
@@ -676,7 +676,7 @@ namespace IxsaTra
                 browser.InvokeScript(
     "appendAttachmentImage",
     dataUri,
-    fileName ?? string.Empty);
+    fileName);
             }
             catch (Exception ex)
             {
@@ -2428,7 +2428,7 @@ namespace IxsaTra
                             MessageBox.Show(
                                 "The attachment file is no longer available:\n\n"
                                 + filePath,
-                                CToolDetails.ToolTile,
+                                CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Warning);
 
@@ -2475,7 +2475,7 @@ namespace IxsaTra
                         MessageBox.Show(
                             "Unable to open the attachment.\n\n"
                             + ex.Message,
-                            CToolDetails.ToolTile,
+                            CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                     }
@@ -2760,7 +2760,7 @@ namespace IxsaTra
             HelpPopup.IsOpen = true;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnBuynow_Click(object sender, RoutedEventArgs e)
         {
             string url = CToolDetails.BuyNowLink;
             Process.Start(new ProcessStartInfo
@@ -2803,7 +2803,7 @@ namespace IxsaTra
             List<LicenseApi.SubscriptionRequestModel> subscriptionRequestModels = new List<LicenseApi.SubscriptionRequestModel>();
             subscriptionRequestModels.Add(subscriptionRequest);
             string RequestFilePath = license.GenerateCustomLicenceRequest(subscriptionRequestModels);
-            MessageBox.Show("Please share this file with our customer support: support@mailrepair.example. \n" + RequestFilePath, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("Please share this file with our customer support: support@mailrepair.example. \n" + RequestFilePath, CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         private void btnActivate_Click(object sender, RoutedEventArgs e)
@@ -2870,7 +2870,7 @@ namespace IxsaTra
             {
                 MessageBoxResult result = MessageBox.Show(
     "Are you sure you want to exit from the Application?",
-    CToolDetails.ToolTile,
+    CToolDetails.ToolTitle,
 
     MessageBoxButton.YesNo,MessageBoxImage.Information);
 

@@ -9,7 +9,7 @@ namespace IxsaTra.ToolDetails
         /// <summary>
         /// The title bar text matches ToolName and ModuleName, so change all three together.
         /// </summary>
-        public static string ToolTile { get; } = "Solrevo for Outlook PST Repair";
+        public static string ToolTitle { get; } = "Solrevo for Outlook PST Repair";
 
         /// <summary>
         /// ToolId and ModuleId are plain mutable static fields, so any code can overwrite them at

@@ -222,7 +222,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to select PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -263,7 +263,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to add PST file.\n\n" + filePath + "\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -280,7 +280,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select at least one PST file to remove.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -302,7 +302,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to remove selected files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -362,7 +362,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to determine common path.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -439,7 +439,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                             "Please select a drive.",
-                            ToolDetails.CToolDetails.ToolTile,
+                            ToolDetails.CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
 
@@ -458,7 +458,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Please select Search Selected Drive or Search All Drive.",
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
             }
@@ -468,7 +468,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                      "Unable to search PST files.\n\n" + ex.Message,
-                     ToolDetails.CToolDetails.ToolTile,
+                     ToolDetails.CToolDetails.ToolTitle,
                      MessageBoxButton.OK,
                      MessageBoxImage.Error);
             }
@@ -490,7 +490,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                       "Unable to search the selected drive.\n\n" + ex.Message,
-                      ToolDetails.CToolDetails.ToolTile,
+                      ToolDetails.CToolDetails.ToolTitle,
                       MessageBoxButton.OK,
                       MessageBoxImage.Error);
             }
@@ -517,7 +517,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -556,7 +556,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to select storage path.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -694,7 +694,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to add PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -739,7 +739,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to load available drives.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -792,7 +792,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search all drives.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -812,7 +812,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No available drives were found.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -849,7 +849,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to search all drives.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -977,7 +977,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to load configured profile.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1044,7 +1044,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "No PST files were found in the configured Outlook profile.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -1080,7 +1080,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to add profile PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1100,7 +1100,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to find New Outlook PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1298,7 +1298,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to find PST files for New Outlook Profile.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
@@ -1322,7 +1322,7 @@ namespace IxsaTra.ViewModels
             {
                 MessageBox.Show(
                     "Unable to load Outlook profile.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1344,7 +1344,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select at least one PST file.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -1521,7 +1521,7 @@ namespace IxsaTra.ViewModels
                             {
                                 MessageBox.Show(
                                     "Please share this file to our customer support: Support@vendor.example",
-                                    ToolDetails.CToolDetails.ToolTile,
+                                    ToolDetails.CToolDetails.ToolTitle,
                                     MessageBoxButton.OK,
                                     MessageBoxImage.Information);
                             }
@@ -1539,7 +1539,7 @@ namespace IxsaTra.ViewModels
 
                             MessageBox.Show(
                                 "Unable to process PST files.\n\n" + ex.Message,
-                                ToolDetails.CToolDetails.ToolTile,
+                                ToolDetails.CToolDetails.ToolTitle,
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
                         }
@@ -1558,7 +1558,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to process PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1588,7 +1588,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                         $"Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -1598,7 +1598,7 @@ namespace IxsaTra.ViewModels
                     {
                         MessageBox.Show(
                           "Renew now to restore full access and continue repair PST file(s) without interruption.",
-                          ToolDetails.CToolDetails.ToolTile,
+                          ToolDetails.CToolDetails.ToolTitle,
                           MessageBoxButton.OK,
                           MessageBoxImage.Information);
 
@@ -1780,7 +1780,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to load repaired PST files.\n\n" + ex.Message,
-                    ToolDetails.CToolDetails.ToolTile,
+                    ToolDetails.CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }

@@ -224,7 +224,7 @@ namespace IxsaTra.ViewModels
                 // be added. Dates are compared without their time part.
                 if (end <= start)
                 {
-                    MessageBox.Show("End date must be greater than start date.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("End date must be greater than start date.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -234,7 +234,7 @@ namespace IxsaTra.ViewModels
             {
                 IxsaTra.loggers.CLogger.GetObject().WriteLog("AddDateRange failed: " + ex, 447, nameof(AddDateRange));
 
-                MessageBox.Show("Unable to add date range.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Unable to add date range.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -251,7 +251,7 @@ namespace IxsaTra.ViewModels
 
                 if (item == null)
                 {
-                    MessageBox.Show("Please select a date range to remove.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Please select a date range to remove.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -265,7 +265,7 @@ namespace IxsaTra.ViewModels
             {
                 IxsaTra.loggers.CLogger.GetObject().WriteLog("RemoveDateRange failed: " + ex, 491, nameof(RemoveDateRange));
 
-                MessageBox.Show("Unable to remove the selected date range.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Unable to remove the selected date range.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -316,38 +316,38 @@ namespace IxsaTra.ViewModels
 
                     if (_modStatus == LicenseApi.ModuleStatus.ExpiredToRenewal)
                     {
-                        MessageBox.Show("Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information); 
+                        MessageBox.Show("Your Solrevo PST Repair license is no longer valid. Please renew your license to continue using the Software.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information); 
                         return; 
                     }
                     else if (_modStatus == LicenseApi.ModuleStatus.ExpiredToGracePeriod)
                     {
-                        MessageBox.Show("Renew now to restore full access and continue repair PST file(s) without interruption.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show("Renew now to restore full access and continue repair PST file(s) without interruption.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                         return; 
                     }                                                                  
                 }
 
                 if (_selectedPstNodes == null || _selectedPstNodes.Count == 0)
                 {
-                    MessageBox.Show("No PST file is selected.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("No PST file is selected.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 // The destination must already exist. It is not created here.
                 if (string.IsNullOrWhiteSpace(DestinationPath) || !Directory.Exists(DestinationPath))
                 {
-                    MessageBox.Show("Please select a valid destination folder.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Please select a valid destination folder.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 if (IsSplitPst && SplitSize <= 0)
                 {
-                    MessageBox.Show("Please enter a valid split size.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Please enter a valid split size.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 if (IsDateRange && DateRanges.Count == 0)
                 {
-                    MessageBox.Show("Please add at least one date range.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Please add at least one date range.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -355,7 +355,7 @@ namespace IxsaTra.ViewModels
                 // also checked.
                 if (IsDateRange && DateRanges.Any(x => x.EndDate <= x.StartDate))
                 {
-                    MessageBox.Show("Every end date must be greater than its start date.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("Every end date must be greater than its start date.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -371,7 +371,7 @@ namespace IxsaTra.ViewModels
                     var result = MessageBox.Show(
                         "You are using the Demo version. Only 25 items per folder will be exported for each PST.\n\n" +
                         "Do you want to continue?",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OKCancel,
                         MessageBoxImage.Information);
 
@@ -418,21 +418,21 @@ namespace IxsaTra.ViewModels
                     MessageBox.Show(
                         $"PST export completed successfully.\n\n" +
                         $"Created files: {createdFiles.Count}",
-                        ToolDetails.CToolDetails.ToolTile,
+                        ToolDetails.CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
                 else
                 {
 
-                    MessageBox.Show("No PST file was created.", ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show("No PST file was created.", ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)
             {
                 loggers.CLogger.GetObject().WriteLog("ExportAsync failed: " + ex, 740, nameof(ExportAsync));
 
-                MessageBox.Show("Unable to export PST.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Unable to export PST.\n\n" + ex.Message, ToolDetails.CToolDetails.ToolTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

@@ -301,7 +301,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select at least one PST file.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -322,7 +322,7 @@ namespace IxsaTra.ViewModels
                 CLogger.GetObject().WriteLog("Download failed: " + ex, 277, nameof(Download));
                 MessageBox.Show(
                     "Unable to open Export window.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -368,7 +368,7 @@ namespace IxsaTra.ViewModels
                 CLogger.GetObject().WriteLog(ex.Message, 327, nameof(AddFiles));
                 MessageBox.Show(
                     "Unable to open Add Files window.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -1875,7 +1875,7 @@ namespace IxsaTra.ViewModels
                 {
                     MessageBox.Show(
                         "Please select at least one PST file.",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
 
@@ -1884,7 +1884,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBoxResult result = MessageBox.Show(
                     "Are you sure you want to remove the selected PST file(s)?",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
 
@@ -1969,7 +1969,7 @@ namespace IxsaTra.ViewModels
                 CLogger.GetObject().WriteLog("RemoveFile failed | " + ex.Message, 2078, nameof(RemoveFile));
                 MessageBox.Show(
                     "Unable to remove selected PST files.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -2664,7 +2664,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to load PST.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -3114,7 +3114,7 @@ namespace IxsaTra.ViewModels
 
                 MessageBox.Show(
                     "Unable to process PST files.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }

@@ -14,7 +14,7 @@ namespace IxsaTra.Views
             try
             {
                 InitializeComponent();
-                Title = CToolDetails.ToolTile;
+                Title = CToolDetails.ToolTitle;
             }
             catch (Exception ex)
             {

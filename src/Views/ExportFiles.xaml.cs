@@ -29,7 +29,7 @@ namespace IxsaTra.Views
             {
                 InitializeComponent();
                 _toolVersion = toolVersion;
-                Title = CToolDetails.ToolTile;
+                Title = CToolDetails.ToolTitle;
 
                 DataContext = new ExportViewModel(selectedPstNodes, this);
             }
@@ -39,7 +39,7 @@ namespace IxsaTra.Views
 
                 MessageBox.Show(
                     "Unable to open Export window.\n\n" + ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
@@ -281,7 +281,7 @@ namespace IxsaTra.Views
                 {
                     MessageBoxResult result = MessageBox.Show(
                         "You are using the Demo version. Only 25 items per folder will be exported for each PST.\n\nDo you want to continue?",
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OKCancel,
                         MessageBoxImage.Information);
 

@@ -12,9 +12,9 @@ namespace IxsaTra.Views
         public aboutus()
         {
             InitializeComponent();
-            this.Title = CToolDetails.ToolTile;
+            this.Title = CToolDetails.ToolTitle;
             ToolName.Text = CToolDetails.ToolName+" v"+ CToolDetails.ToolVersion;
-            var uri = new Uri(CToolDetails.HomeLink.ToString());
+            var uri = new Uri(CToolDetails.HomeLink);
             homeHyperlink.NavigateUri = uri;
             tbHome.Text = "www."+uri.Host.Replace("www.", "");
             saleslink.Text = CToolDetails.SalesLink;
@@ -35,7 +35,7 @@ namespace IxsaTra.Views
             e.Handled = true;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Ok_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }

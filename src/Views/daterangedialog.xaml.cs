@@ -12,7 +12,7 @@ namespace IxsaTra.Views
         public DateRangeDialog()
         {
             InitializeComponent();
-            this.Title = CToolDetails.ToolTile;
+            this.Title = CToolDetails.ToolTitle;
         }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
@@ -23,7 +23,7 @@ namespace IxsaTra.Views
             {
                 MessageBox.Show(
                     "Please select start date and end date.",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
                 return;

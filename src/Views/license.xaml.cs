@@ -47,7 +47,7 @@ namespace IxsaTra.Views
                     {
                         MessageBox.Show(
                             "Please enter valid license key.",
-                            CToolDetails.ToolTile,
+                            CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                         return;
@@ -69,7 +69,7 @@ namespace IxsaTra.Views
                     {
                         MessageBox.Show(
                             "Please select a valid license file.",
-                            CToolDetails.ToolTile,
+                            CToolDetails.ToolTitle,
                             MessageBoxButton.OK,
                             MessageBoxImage.Warning);
                         return;
@@ -85,7 +85,7 @@ namespace IxsaTra.Views
                         string.IsNullOrWhiteSpace(message)
                             ? "License activation failed."
                             : message,
-                        CToolDetails.ToolTile,
+                        CToolDetails.ToolTitle,
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
                     return;
@@ -93,7 +93,7 @@ namespace IxsaTra.Views
 
                 MessageBox.Show(
                     "License activated successfully.",
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
                 m_isLicActivated = true;
@@ -103,7 +103,7 @@ namespace IxsaTra.Views
                 // Any exception from activation is shown to the user as its message text.
                 MessageBox.Show(
                     ex.Message,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
             }
@@ -143,7 +143,7 @@ namespace IxsaTra.Views
                 MessageBox.Show(
                   "Please share this file with our support team to receive License File: support@vendor.example "
                  + request,
-                    CToolDetails.ToolTile,
+                    CToolDetails.ToolTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
                
