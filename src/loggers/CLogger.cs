@@ -16,7 +16,7 @@ namespace IxsaTra.loggers
         private string m_FilePath ;
         private string m_FileName;
         private string CurrentFilePath ="";
-        private int m_MaxFileSize = (int)(10.0 * 1024 * 1024); // 10MB
+        private int m_MaxFileSize = 10 * 1024 * 1024; // 10MB
         private string m_JobId;
         private CLogger()
         {
@@ -33,14 +33,12 @@ namespace IxsaTra.loggers
         /// </summary>
         public static CLogger GetObject()
         {
+            if (m_object == null)
             {
-                if (m_object == null)
-                {
-                    m_object = new CLogger();
-                }
-
-                return m_object;
+                m_object = new CLogger();
             }
+
+            return m_object;
         }
         /// <summary>
         /// The caller's line number, for WriteLog.
