@@ -575,16 +575,16 @@ namespace IxsaTra.ViewModels
             try
             {
                 using (FileStream fs = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var pstStream = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(fs))
-                using (var newPstStream = Aspose.Email.Storage.Pst.PersonalStorage.Create(outputPath, Aspose.Email.Storage.Pst.FileFormatVersion.Unicode))
+                using (var sourcePst = Aspose.Email.Storage.Pst.PersonalStorage.FromStream(fs))
+                using (var targetPst = Aspose.Email.Storage.Pst.PersonalStorage.Create(outputPath, Aspose.Email.Storage.Pst.FileFormatVersion.Unicode))
                 {
                     string pstDisplayName = Path.GetFileNameWithoutExtension(outputPath);
-                    newPstStream.Store.ChangeDisplayName(pstDisplayName);
+                    targetPst.Store.ChangeDisplayName(pstDisplayName);
 
                     CopyFolderRecursive(
-                        pstStream,
-                        pstStream.RootFolder,
-                        newPstStream.RootFolder,
+                        sourcePst,
+                        sourcePst.RootFolder,
+                        targetPst.RootFolder,
                         categoryFilterEnabled,
                         isDemo);
                 }

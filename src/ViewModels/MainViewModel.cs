@@ -222,8 +222,8 @@ namespace IxsaTra.ViewModels
                 setAsposeLic();
 
                 AboutCommand = new RelayCommand(About);
-                DownloadCommand =
-                    new RelayCommand(_ => Download());
+                OpenExportWindowCommand =
+                    new RelayCommand(_ => OpenExportWindow());
 
                 StopPstProcessingCommand = new RelayCommand(_ => CancelPstProcessing());
 
@@ -282,7 +282,7 @@ namespace IxsaTra.ViewModels
 
         public ICommand FolderSelectedCommand { get; }
 
-        public ICommand DownloadCommand { get; }
+        public ICommand OpenExportWindowCommand { get; }
 
         public ICommand StopPstProcessingCommand { get; }
 
@@ -290,7 +290,7 @@ namespace IxsaTra.ViewModels
         /// Opens the export window for the checked PST roots. It needs at least one root to be
         /// checked.
         /// </summary>
-        private void Download()
+        private void OpenExportWindow()
         {
             try
             {
@@ -319,7 +319,7 @@ namespace IxsaTra.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger.GetObject().WriteLog("Download failed: " + ex, 277, nameof(Download));
+                CLogger.GetObject().WriteLog("OpenExportWindow failed: " + ex, 277, nameof(OpenExportWindow));
                 MessageBox.Show(
                     "Unable to open Export window.\n\n" + ex.Message,
                     CToolDetails.ToolTitle,
@@ -438,7 +438,7 @@ namespace IxsaTra.ViewModels
                 // A load still running for the folder selected before is cancelled.
                 _cancellationTokenSource?.Cancel();
                 _cancellationTokenSource = new CancellationTokenSource();
-                var previewToken = cancellationTokenForPreview();
+                var previewToken = GetPreviewCancellationToken();
 
                 // UI loader + clear first
                 await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -616,7 +616,7 @@ namespace IxsaTra.ViewModels
         /// Returns None when no preview source exists, which makes the per-message checks do
         /// nothing.
         /// </summary>
-        private CancellationToken cancellationTokenForPreview()
+        private CancellationToken GetPreviewCancellationToken()
         {
             try
             {
@@ -624,7 +624,7 @@ namespace IxsaTra.ViewModels
             }
             catch (Exception ex)
             {
-                CLogger.GetObject().WriteLog(ex.Message, 580, nameof(cancellationTokenForPreview));
+                CLogger.GetObject().WriteLog(ex.Message, 580, nameof(GetPreviewCancellationToken));
                 return CancellationToken.None;
             }
         }
