@@ -55,11 +55,11 @@ namespace IxsaTra.Services
                                 continue;
                             }
 
-                            string sName = string.Empty;
+                            string childName = string.Empty;
 
                             try
                             {
-                                sName = child.DisplayName;
+                                childName = child.DisplayName;
                             }
                             catch
                             {
@@ -67,15 +67,15 @@ namespace IxsaTra.Services
 
                             // Entries with no readable name are dropped, because the name is the
                             // only key used to detect duplicates.
-                            if (string.IsNullOrWhiteSpace(sName))
+                            if (string.IsNullOrWhiteSpace(childName))
                             {
                                 continue;
                             }
 
                             // Duplicates are matched by display name, ignoring case. The first
                             // folder seen with a name wins.
-                            if (retVal.Any(x => x != null &&
-                                string.Equals(x.DisplayName, sName, StringComparison.OrdinalIgnoreCase)) == false)
+                            if (!retVal.Any(x => x != null &&
+                                string.Equals(x.DisplayName, childName, StringComparison.OrdinalIgnoreCase)))
                             {
                                 retVal.Add(child);
                             }

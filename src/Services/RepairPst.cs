@@ -2974,9 +2974,9 @@ namespace IxsaTra.Services
                     return 0;
                 }
 
-                ulong pageCount = (fileLength - 17408) / 253952;
+                ulong groupCount = (fileLength - 17408) / 253952;
 
-                ulong offset = 17408 + (pageCount * 253952);
+                ulong offset = 17408 + (groupCount * 253952);
 
                 // An offset equal to or past the end of the file is pulled back by one step, or
                 // set to 0 if a step would go below zero.
@@ -3584,9 +3584,9 @@ namespace IxsaTra.Services
                             }
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception rawParserException)
                     {
-                        CLogger.GetObject().WriteLog("Raw parser fallback also failed: " + ex2.Message, 4156, "RebuildFolderRecursive");
+                        CLogger.GetObject().WriteLog("Raw parser fallback also failed: " + rawParserException.Message, 4156, "RebuildFolderRecursive");
                     }
                 }
 
