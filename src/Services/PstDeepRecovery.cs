@@ -1818,7 +1818,7 @@ namespace IxsaTra.Services
 
                 // An ANSI header (versions 14/15) or version 36 fails here, even though
                 // RepairBasicHeaderFields keeps those versions.
-                if (unicodeVersion != 23 && unicodeVersion != 24)
+                if (unicodeVersion != UnicodeVersion && unicodeVersion != 24)
                 {
                     return false;
                 }
@@ -1827,7 +1827,7 @@ namespace IxsaTra.Services
                 ushort clientVersion =
                     ReadUInt16(header, ClientVersionOffset);
 
-                if (clientVersion != 19)
+                if (clientVersion != ClientVersion)
                 {
                     return false;
                 }
@@ -2077,7 +2077,7 @@ namespace IxsaTra.Services
                         fs,
                         nbtIb,
                         nbtBid,
-                        0x81,
+                        PtypeNbt,
                         cancellationToken))
                     {
                         IxsaTra.loggers.CLogger.GetObject().WriteLog("ValidateRecoveredStructure failed: NBT root invalid", 1984, "ValidateRecoveredStructure");
@@ -2089,7 +2089,7 @@ namespace IxsaTra.Services
                         fs,
                         bbtIb,
                         bbtBid,
-                        0x80,
+                        PtypeBbt,
                         cancellationToken))
                     {
                         IxsaTra.loggers.CLogger.GetObject().WriteLog("ValidateRecoveredStructure failed: BBT root invalid", 1995, "ValidateRecoveredStructure");
@@ -2100,12 +2100,12 @@ namespace IxsaTra.Services
                     // Scan pages.
                     var nbtPages = ScanPages(
                         fs,
-                        0x81,
+                        PtypeNbt,
                         cancellationToken);
 
                     var bbtPages = ScanPages(
                         fs,
-                        0x80,
+                        PtypeBbt,
                         cancellationToken);
 
                     var bbtBlocks = BuildBbtBlockMap(fs, bbtPages, cancellationToken);
@@ -2143,7 +2143,7 @@ namespace IxsaTra.Services
                     if (!ValidateCandidateTree(
                         fs,
                         bbtRoot,
-                        0x80,
+                        PtypeBbt,
                         bbtPages,
                         (ulong)fs.Length,
                         cancellationToken))
@@ -2885,8 +2885,8 @@ namespace IxsaTra.Services
                 }
 
                 // Page type and its duplicate in the trailer.
-                byte trailerPageType = page[496];
-                byte trailerSignature = page[497];
+                byte trailerPageType = page[PageTrailerOffset];
+                byte trailerPageTypeRepeat = page[497];
 
                 ulong trailerBid = ReadUInt64(page, 504);
 
@@ -2900,7 +2900,7 @@ namespace IxsaTra.Services
                     return false;
                 }
 
-                if (trailerSignature != expectedType)
+                if (trailerPageTypeRepeat != expectedType)
                 {
                     return false;
                 }
@@ -2930,13 +2930,13 @@ namespace IxsaTra.Services
                 if (level == 0)
                 {
                     // NBT leaf
-                    if (expectedType == 0x81 && entrySize != 32)
+                    if (expectedType == PtypeNbt && entrySize != 32)
                     {
                         return false;
                     }
 
                     // BBT leaf
-                    if (expectedType == 0x80 && entrySize != 24)
+                    if (expectedType == PtypeBbt && entrySize != 24)
                     {
                         return false;
                     }
@@ -2954,7 +2954,7 @@ namespace IxsaTra.Services
                             break;
                         }
 
-                        if (expectedType == 0x80)
+                        if (expectedType == PtypeBbt)
                         {
                             // BBT leaf entry
                             // BID : 0..7
@@ -3113,14 +3113,14 @@ namespace IxsaTra.Services
                 Dictionary<ulong, ulong> nbtPages =
                     ScanPagesTolerant(
                         stream,
-                        0x81,
+                        PtypeNbt,
                         fileLength,
                         cancellationToken);
 
                 Dictionary<ulong, ulong> bbtPages =
                     ScanPagesTolerant(
                         stream,
-                        0x80,
+                        PtypeBbt,
                         fileLength,
                         cancellationToken);
 
@@ -3142,7 +3142,7 @@ namespace IxsaTra.Services
                     GetRootCandidatesTolerant(
                         stream,
                         nbtPages,
-                        0x81,
+                        PtypeNbt,
                         fileLength,
                         cancellationToken);
 
@@ -3150,7 +3150,7 @@ namespace IxsaTra.Services
                     GetRootCandidatesTolerant(
                         stream,
                         bbtPages,
-                        0x80,
+                        PtypeBbt,
                         fileLength,
                         cancellationToken);
 
@@ -3166,7 +3166,7 @@ namespace IxsaTra.Services
                     if (!ValidateCandidateTreeTolerant(
                         stream,
                         bbt,
-                        0x80,
+                        PtypeBbt,
                         bbtPages,
                         fileLength,
                         cancellationToken))
@@ -3182,7 +3182,7 @@ namespace IxsaTra.Services
                             ValidateCandidateTreeTolerant(
                                 stream,
                                 nbt,
-                                0x81,
+                                PtypeNbt,
                                 nbtPages,
                                 fileLength,
                                 cancellationToken);
@@ -3460,11 +3460,11 @@ namespace IxsaTra.Services
 
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    var nbtPages = ScanPages(src, 0x81, cancellationToken);
+                    var nbtPages = ScanPages(src, PtypeNbt, cancellationToken);
 
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    var bbtPages = ScanPages(src, 0x80, cancellationToken);
+                    var bbtPages = ScanPages(src, PtypeBbt, cancellationToken);
 
                     // Both scans must find pages even when stored roots will be reused, so a
                     // source whose page CRCs are all damaged fails here.
@@ -3638,9 +3638,9 @@ namespace IxsaTra.Services
                         "TryAdvancedRootRecovery");
                 }
 
-                var nbtCandidates = GetRootCandidates(stream, nbtPages, 0x81, fileLength, cancellationToken);
+                var nbtCandidates = GetRootCandidates(stream, nbtPages, PtypeNbt, fileLength, cancellationToken);
 
-                var bbtCandidates = GetRootCandidates(stream, bbtPages, 0x80, fileLength, cancellationToken);
+                var bbtCandidates = GetRootCandidates(stream, bbtPages, PtypeBbt, fileLength, cancellationToken);
 
                 if (nbtCandidates.Count == 0 || bbtCandidates.Count == 0)
                 {
@@ -3658,7 +3658,7 @@ namespace IxsaTra.Services
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    if (!ValidateCandidateTree(stream, bbt, 0x80, bbtPages, fileLength, cancellationToken))
+                    if (!ValidateCandidateTree(stream, bbt, PtypeBbt, bbtPages, fileLength, cancellationToken))
                     {
                         continue;
                     }
@@ -3667,7 +3667,7 @@ namespace IxsaTra.Services
                     {
                         cancellationToken.ThrowIfCancellationRequested();
 
-                        bool nbtValid = ValidateCandidateTree(stream, nbt, 0x81, nbtPages, fileLength, cancellationToken);
+                        bool nbtValid = ValidateCandidateTree(stream, nbt, PtypeNbt, nbtPages, fileLength, cancellationToken);
 
                         // Also accept NBT candidates whose data references resolve
                         // through the recovered BBT block map.
@@ -3846,7 +3846,7 @@ namespace IxsaTra.Services
                 // Partial header CRC, stored at offset 4.
                 uint crc32 = PstCrc32.Compute(header, 8, 471);
 
-                WriteUInt32(header, 4, crc32);
+                WriteUInt32(header, HeaderCrcOffset, crc32);
 
                 // Full header CRC up to BID_NextB, stored at offset 524.
                 uint fullCrc = PstCrc32.Compute(header, 8, BidNextBOffset);
@@ -4069,7 +4069,7 @@ namespace IxsaTra.Services
                     var nbtPages =
                         ScanPages(
                             src,
-                            0x81,
+                            PtypeNbt,
                             cancellationToken);
 
                     cancellationToken.ThrowIfCancellationRequested();
@@ -4077,7 +4077,7 @@ namespace IxsaTra.Services
                     var bbtPages =
                         ScanPages(
                             src,
-                            0x80,
+                            PtypeBbt,
                             cancellationToken);
 
                     if (nbtPages.Count == 0 || bbtPages.Count == 0)
@@ -4135,7 +4135,7 @@ namespace IxsaTra.Services
                             GetRootCandidates(
                                 src,
                                 nbtPages,
-                                0x81,
+                                PtypeNbt,
                                 fileLen,
                                 cancellationToken);
 
@@ -4143,7 +4143,7 @@ namespace IxsaTra.Services
                             GetRootCandidates(
                                 src,
                                 bbtPages,
-                                0x80,
+                                PtypeBbt,
                                 fileLen,
                                 cancellationToken);
 
@@ -4717,9 +4717,9 @@ namespace IxsaTra.Services
                     return;
                 }
 
-                WriteUInt32(header, 0, PstMagic); // !BDN
+                WriteUInt32(header, PstMagicOffset, PstMagic); // !BDN
 
-                WriteUInt16(header, 8, ClientMagic); // SM
+                WriteUInt16(header, ClientMagicOffset, ClientMagic); // SM
 
                 // Preserve the original PST storage format.
                 ushort requestedVersion = ReadUInt16(header, UnicodeVersionOffset);
@@ -4752,7 +4752,7 @@ namespace IxsaTra.Services
                 }
 
                 // Sentinel
-                header[512] = 0x80;
+                header[SentinelOffset] = 0x80;
 
                 byte crypt = header[CryptMethodOffset];
 
@@ -4788,7 +4788,7 @@ namespace IxsaTra.Services
                 }
 
                 // Restore sentinel
-                header[512] = 0x80;
+                header[SentinelOffset] = 0x80;
             }
             catch (Exception ex)
             {
@@ -4922,14 +4922,14 @@ namespace IxsaTra.Services
                         fs,
                         nbtIb,
                         nbtBid,
-                        0x81,
+                        PtypeNbt,
                         cancellationToken);
 
                     bool bbt = IsValidRootReference(
                         fs,
                         bbtIb,
                         bbtBid,
-                        0x80,
+                        PtypeBbt,
                         cancellationToken);
 
                     // Stage 1:
@@ -4942,13 +4942,13 @@ namespace IxsaTra.Services
                             fs,
                             nbtIb,
                             nbtBid,
-                            0x81,
+                            PtypeNbt,
                             cancellationToken) &&
                         ValidateTreeRoot(
                             fs,
                             bbtIb,
                             bbtBid,
-                            0x80,
+                            PtypeBbt,
                             cancellationToken))
                     {
                         rootsRecovered = true;
@@ -4983,24 +4983,24 @@ namespace IxsaTra.Services
                     }
 
                     // If still invalid after recovery, log it but do not fail.
-                    if (!IsValidRootReference(fs, nbtIb, nbtBid, 0x81, cancellationToken))
+                    if (!IsValidRootReference(fs, nbtIb, nbtBid, PtypeNbt, cancellationToken))
                     {
                         IxsaTra.loggers.CLogger.GetObject().WriteLog("RepairCorruptedHeader: NBT root invalid, continuing anyway.", 4864, "RepairCorruptedHeader");
                     }
 
-                    if (!IsValidRootReference(fs, bbtIb, bbtBid, 0x80, cancellationToken))
+                    if (!IsValidRootReference(fs, bbtIb, bbtBid, PtypeBbt, cancellationToken))
                     {
                         IxsaTra.loggers.CLogger.GetObject().WriteLog("RepairCorruptedHeader: BBT root invalid, continuing anyway.", 4874, "RepairCorruptedHeader");
                     }
 
                     var nbtPages = ScanPages(
                         fs,
-                        0x81,
+                        PtypeNbt,
                         cancellationToken);
 
                     var bbtPages = ScanPages(
                         fs,
-                        0x80,
+                        PtypeBbt,
                         cancellationToken);
 
                     if (nbtPages.Count == 0 ||
@@ -5037,14 +5037,14 @@ namespace IxsaTra.Services
                     }
 
                     // Normalize header.
-                    WriteUInt32(header, 0, PstMagic);
+                    WriteUInt32(header, PstMagicOffset, PstMagic);
 
-                    WriteUInt16(header, 8, ClientMagic);
+                    WriteUInt16(header, ClientMagicOffset, ClientMagic);
 
                     // Unicode PST (64-bit format)
-                    WriteUInt16(header, UnicodeVersionOffset, 23);
+                    WriteUInt16(header, UnicodeVersionOffset, UnicodeVersion);
 
-                    WriteUInt16(header, ClientVersionOffset, 19);
+                    WriteUInt16(header, ClientVersionOffset, ClientVersion);
 
                     header[PlatformCreateOffset] = 1;
 
@@ -5052,7 +5052,7 @@ namespace IxsaTra.Services
 
                     WriteUInt64(header, RootFileEofOffset, fileLength);
 
-                    header[512] = 0x80;
+                    header[SentinelOffset] = 0x80;
 
                     byte cryptMethod = header[CryptMethodOffset];
 
@@ -5072,14 +5072,10 @@ namespace IxsaTra.Services
 
                     header[515] = 0;
 
-                    header[514] = 0;
-
-                    header[515] = 0;
-
                     // Partial header CRC.
                     uint crc32 = PstCrc32.Compute(header, 8, 471);
 
-                    WriteUInt32(header, 4, crc32);
+                    WriteUInt32(header, HeaderCrcOffset, crc32);
 
                     // Full header CRC up to but not including BID_NextB.
                     uint fullCrc = PstCrc32.Compute(header, 8, BidNextBOffset);
@@ -5139,7 +5135,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x81))
+                    if (!IsValidPage(page, PtypeNbt))
                     {
                         continue;
                     }
@@ -6158,7 +6154,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x80))
+                    if (!IsValidPage(page, PtypeBbt))
                     {
                         continue;
                     }
@@ -6688,7 +6684,7 @@ namespace IxsaTra.Services
 
                     byte[] page = ReadPage(stream, kvp.Value);
 
-                    if (page == null || !IsValidPage(page, 0x80))
+                    if (page == null || !IsValidPage(page, PtypeBbt))
                     {
                         continue;
                     }
@@ -6803,7 +6799,7 @@ namespace IxsaTra.Services
                         continue;
                     }
 
-                    if (!IsValidPage(page, 0x80))
+                    if (!IsValidPage(page, PtypeBbt))
                     {
                         continue;
                     }
@@ -7223,7 +7219,7 @@ namespace IxsaTra.Services
                             checked((long)offset);
 
                         if (ReadExactly(stream, oldPage) == AmapPageSize &&
-                            oldPage[496] == PtypeAmap &&
+                            oldPage[PageTrailerOffset] == PtypeAmap &&
                             oldPage[497] == PtypeAmap &&
                             PstCrc32.Compute(oldPage, 0, AmapBitmapSize) == BitConverter.ToUInt32(oldPage, 500))
                         {
@@ -7351,7 +7347,7 @@ namespace IxsaTra.Services
                             AmapBitmapSize);
 
                         // Trailer
-                        pageData[496] =
+                        pageData[PageTrailerOffset] =
                             PtypeAmap;
 
                         pageData[497] =
@@ -7442,7 +7438,7 @@ namespace IxsaTra.Services
                     }
 
                     // Restore sentinel byte.
-                    header[512] = 0x80;
+                    header[SentinelOffset] = 0x80;
 
                     byte crypt =
                         header[CryptMethodOffset];
@@ -7769,7 +7765,7 @@ namespace IxsaTra.Services
                             return false;
                         }
 
-                        if (page[496] !=
+                        if (page[PageTrailerOffset] !=
                             PtypeAmap)
                         {
                             return false;
