@@ -11,7 +11,7 @@ namespace IxsaTra.Services.Nbt;
 /// </summary>
 public sealed class NbtCorruptionDetector
 {
-    private static readonly System.Collections.Generic.HashSet<byte> ValidNidTypes = new System.Collections.Generic.HashSet<byte>
+    private static readonly HashSet<byte> ValidNidTypes = new HashSet<byte>
     {
         0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A,
         0x0B, 0x0C, 0x0D, 0x0E, 0x0F, 0x10, 0x11, 0x12, 0x13, 0x14,
