@@ -29,12 +29,24 @@ namespace IxsaTra
         private string _previewTempFolder;
 
         // The preview page allows script, so the email's own markup loses script, event handlers
-        // and script links; inline images (data:), mail links and style sheets stay.
+        // and script links. An element that is not allowed gives way to its content, but a script's
+        // code and a title go with it; classes, inline images (data:), mail links and style sheets stay.
         private static readonly HtmlSanitizer MailHtmlSanitizer = new HtmlSanitizer
         {
             AllowedSchemes = { "data", "mailto" },
-            AllowedTags = { "style" }
+            AllowedTags = { "style" },
+            AllowedAttributes = { "class" },
+            KeepChildNodes = true
         };
+
+        static MainWindow()
+        {
+            MailHtmlSanitizer.RemovingTag += (sender, e) =>
+            {
+                if (e.Tag.LocalName is "script" or "title")
+                    e.Tag.TextContent = string.Empty;
+            };
+        }
 
         private static readonly string PreviewHtmlFolder = Path.Combine(Path.GetTempPath(), "IxsaTra", "HtmlPreview");
 
